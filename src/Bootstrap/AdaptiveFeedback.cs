@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace CalloutResponse.Core.Bootstrap
+namespace CalloutResponse.Core.Providers
 {
     /// <summary>
     /// One unit to be dispatched and the reason for it; a null reason is stored as an empty string.

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CalloutResponse.Core.Utilities;
-using CalloutResponse.Integrations;
 using LSPD_First_Response.Mod.API;
 using Rage;
 using Rage.Native;

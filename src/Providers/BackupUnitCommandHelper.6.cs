@@ -1,5 +1,4 @@
 #nullable enable
-using CalloutResponse.Core.Helpers;
 using LSPD_First_Response.Mod.API;
 using Rage;
 using Rage.Native;

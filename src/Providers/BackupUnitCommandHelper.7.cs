@@ -1,10 +1,6 @@
-using CalloutResponse.Helpers;
 using LSPD_First_Response.Mod.API;
 using Rage;
 using Rage.Native;
-
-// Alias to distinguish UltimateBackup CommandHelper
-using UBCommandHelper = UltimateBackup.AssistanceBackup.CommandHelper;
 
 namespace CalloutResponse.Core.Providers
 {

@@ -186,7 +186,7 @@ namespace CalloutResponse.Core.Providers
             }
         }
 
-        private static void StabilizePedTargetForArrest(Ped target, Ped officer, int elapsedMs)
+        private static void StabilizePedTargetForArrest(Ped officer, Ped target, int elapsedMs)
         {
             // Runs only when elapsedMs is a multiple of 600, so with the 200 ms tick it fires on
             // every third call.
@@ -198,7 +198,7 @@ namespace CalloutResponse.Core.Providers
             PrepareTargetPedForOfficerAction(target, officer, true);
         }
 
-        private static void StabilizePedTargetForSearch(Ped target, Ped officer, int elapsedMs)
+        private static void StabilizePedTargetForSearch(Ped officer, Ped target, int elapsedMs)
         {
             if (!target || elapsedMs % 700 != 0)
             {

@@ -291,9 +291,7 @@ namespace CalloutResponse.Core.Providers
 
         private static bool TryArrestSuspect(ManagedBackupUnitSnapshot snapshot, out string statusMessage)
         {
-            // The arrest target may be another cop, unlike a suspect search, although the failure
-            // message says non-cop.
-            Ped suspect = FindPlayerFacingTargetPed(allowCopTarget: true);
+            Ped suspect = FindPlayerFacingTargetPed(requireFreeSuspect: true);
             if (!suspect)
             {
                 statusMessage = "No non-cop suspect was found in front of you.";
@@ -331,7 +329,7 @@ namespace CalloutResponse.Core.Providers
 
         private static bool TrySearchSuspect(ManagedBackupUnitSnapshot snapshot, out string statusMessage)
         {
-            Ped suspect = FindPlayerFacingTargetPed(allowCopTarget: false);
+            Ped suspect = FindPlayerFacingTargetPed(requireFreeSuspect: false);
             if (!suspect)
             {
                 statusMessage = "No non-cop pedestrian was found in front of you.";

@@ -1,0 +1,79 @@
+using System;
+using System.IO;
+using System.Linq;
+using CalloutResponse.Core.Bootstrap;
+using LSPD_First_Response.Mod.API;
+using Rage;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CalloutResponse.Tests
+{
+    /// <summary>
+    /// Goes on duty with the plugin through the LSPDFR stand-in in a fresh world, with the given
+    /// Config.ini text (missing keys keep their defaults), and goes off duty on Dispose.
+    /// </summary>
+    internal sealed class PluginSession : IDisposable
+    {
+        public static readonly string GameFolder = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string PluginsFolder = Path.Combine(GameFolder, "Plugins", "LSPDFR");
+        public static readonly string DataFolder = Path.Combine(PluginsFolder, "CalloutResponse");
+
+        public PluginSession(string configIni = null, params string[] installedPlugins)
+        {
+            RageHost.Echo = false;
+            RageHost.Reset(new Vector3(0f, 0f, 0f));
+            if (Directory.Exists(PluginsFolder))
+            {
+                Directory.Delete(PluginsFolder, true);
+            }
+
+            Directory.CreateDirectory(DataFolder);
+            foreach (string plugin in installedPlugins)
+            {
+                Install(plugin);
+            }
+
+            if (configIni != null)
+            {
+                File.WriteAllText(Path.Combine(DataFolder, "Config.ini"), configIni);
+            }
+
+            LspdfrHost.GoOnDuty(typeof(EntryPoint).Assembly);
+            Assert.True(RageHost.RunUntil(() => Printed("Callout Response initialization completed."), 10000), "plugin did not start");
+        }
+
+        public static Ped Player => RageHost.Player;
+
+        /// <summary>
+        /// Copies a stand-in plugin beside the test assembly into Plugins/LSPDFR; Policing
+        /// Redefined also gets its CommonDataFramework.dll placeholder.
+        /// </summary>
+        public static void Install(string assemblyName)
+        {
+            Directory.CreateDirectory(PluginsFolder);
+            File.Copy(Path.Combine(GameFolder, assemblyName + ".dll"), Path.Combine(PluginsFolder, assemblyName + ".dll"), true);
+            if (assemblyName == "PolicingRedefined")
+            {
+                File.WriteAllText(Path.Combine(PluginsFolder, "CommonDataFramework.dll"), string.Empty);
+            }
+        }
+
+        public static bool Printed(string text)
+        {
+            return RageHost.Output.Any(line => line.Contains(text));
+        }
+
+        public static void WaitFor(string text, int timeoutMs = 5000)
+        {
+            Assert.True(RageHost.RunUntil(() => Printed(text), timeoutMs), "not printed: " + text + Environment.NewLine + string.Join(Environment.NewLine, RageHost.Output.Reverse().Take(30).Reverse()));
+        }
+
+        public void Dispose()
+        {
+            LspdfrHost.GoOffDuty();
+            RageHost.Reset(new Vector3(0f, 0f, 0f));
+        }
+    }
+}
