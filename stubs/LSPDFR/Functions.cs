@@ -135,26 +135,12 @@ namespace LSPD_First_Response.Mod.API
                     return null;
             }
 
-            // The unit starts 60 m east of the target, facing west towards it.
-            Vector3 start = position + new Vector3(60f, 0f, 0f);
-            Vehicle vehicle = RageHost.SpawnVehicle(vehicleModel, start, 90f);
-            Ped driver = null;
-            for (int i = 0; i < crewSize; i++)
+            Vehicle vehicle = RageHost.SpawnResponder(vehicleModel, crewModel, crewSize, position);
+            if (crewAreCops)
             {
-                Ped member = RageHost.SpawnPed(crewModel, start, 90f);
-                RageHost.SetSeat(member, vehicle, i - 1);
-                if (crewAreCops)
-                {
-                    SpawnedCops.Add(member);
-                }
-
-                if (driver == null)
-                {
-                    driver = member;
-                }
+                SpawnedCops.UnionWith(vehicle.Occupants);
             }
 
-            NativeFunction.Natives.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE(driver, vehicle, position.X, position.Y, position.Z, 20f, 786603, 10f);
             if (responseType == EBackupResponseType.Code3)
             {
                 NativeFunction.Natives.SET_VEHICLE_SIREN(vehicle, true);

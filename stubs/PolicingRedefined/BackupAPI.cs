@@ -1,11 +1,9 @@
 // Stand-in for Policing Redefined's BackupAPI (not the real plugin): a request makes a unit (a
 // vehicle and its crew) about 60 m from the destination and drives it there; dismissing removes
 // every unit it made.
-using System;
 using System.Collections.Generic;
 using PolicingRedefined.Backup.Entities;
 using Rage;
-using Rage.Native;
 
 namespace PolicingRedefined.API
 {
@@ -43,37 +41,9 @@ namespace PolicingRedefined.API
                     break;
             }
 
-            Vector3 player = Game.LocalPlayer.Character.Position;
-            float dx = player.X - destination.X;
-            float dy = player.Y - destination.Y;
-            float length = (float)Math.Sqrt(dx * dx + dy * dy);
-            if (length < 1f)
-            {
-                dx = 1f;
-                dy = 0f;
-                length = 1f;
-            }
-
-            // Start 60 m from the destination, on the player's side, facing it.
-            Vector3 start = new Vector3(destination.X + dx / length * 60f, destination.Y + dy / length * 60f, destination.Z);
-            float heading = (float)(Math.Atan2(dx / length, -dy / length) * 180.0 / Math.PI);
-            if (heading < 0f)
-            {
-                heading += 360f;
-            }
-
-            Vehicle vehicle = RageHost.SpawnVehicle(vehicleModel, start, heading);
+            Vehicle vehicle = RageHost.SpawnResponder(vehicleModel, pedModel, crew, destination);
             Units.Add(vehicle);
-            Ped driver = null;
-            for (int seat = -1; seat < crew - 1; seat++)
-            {
-                Ped member = RageHost.SpawnPed(pedModel, start, heading);
-                RageHost.SetSeat(member, vehicle, seat);
-                Units.Add(member);
-                driver = driver ?? member;
-            }
-
-            NativeFunction.Natives.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE(driver, vehicle, destination.X, destination.Y, destination.Z, 20f, 786603, 10f);
+            Units.AddRange(vehicle.Occupants);
             RageHost.Print("pr", "RequestBackup(" + unit + ", " + code + ", " + destination.X.ToString("0.0") + ", " + destination.Y.ToString("0.0") + ", " + destination.Z.ToString("0.0") + ", " + option1 + ", " + option2 + ", " + option3 + "): " + vehicleModel + " with " + crew + " x " + pedModel);
             return true;
         }

@@ -223,6 +223,40 @@ namespace Rage
             return new Vehicle(model, position, heading);
         }
 
+        /// <summary>
+        /// A responding unit for the backup stand-ins: a vehicle 60 m from the target on the
+        /// player's side, facing it, with its crew seated from the driver on, driving to the target.
+        /// </summary>
+        public static Vehicle SpawnResponder(string vehicleModel, string crewModel, int crewSize, Vector3 target)
+        {
+            Vector3 player = Player != null ? Player.Position : target;
+            float dx = player.X - target.X;
+            float dy = player.Y - target.Y;
+            float length = (float)Math.Sqrt(dx * dx + dy * dy);
+            if (length < 1f)
+            {
+                dx = 1f;
+                dy = 0f;
+                length = 1f;
+            }
+
+            Vector3 start = new Vector3(target.X + dx / length * 60f, target.Y + dy / length * 60f, target.Z);
+            float heading = (float)(Math.Atan2(dx / length, -dy / length) * 180.0 / Math.PI);
+            if (heading < 0f)
+            {
+                heading += 360f;
+            }
+
+            Vehicle vehicle = SpawnVehicle(vehicleModel, start, heading);
+            for (int seat = -1; seat < crewSize - 1; seat++)
+            {
+                SetSeat(SpawnPed(crewModel, start, heading), vehicle, seat);
+            }
+
+            NativeFunction.Natives.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE(vehicle.Driver, vehicle, target.X, target.Y, target.Z, 20f, 786603, 10f);
+            return vehicle;
+        }
+
         public static void SetSeat(Ped ped, Vehicle vehicle, int seat)
         {
             lock (World.Sync)

@@ -1,7 +1,6 @@
 // Stand-in for Ultimate Backup's API class (not the real plugin): each request makes a responding
 // unit (a vehicle and its crew) about 60 m from the player's waypoint, or from the player when no
 // waypoint is set, and drives it there. It remembers its officers and vehicles until dismissed.
-using System;
 using System.Collections.Generic;
 using Rage;
 using Rage.Native;
@@ -84,37 +83,9 @@ namespace UltimateBackup.API
         private static void Respond(string call, string vehicleModel, string pedModel, int crew)
         {
             Vector3 target = TryGetWaypoint(out Vector3 waypoint) ? waypoint : Game.LocalPlayer.Character.Position;
-            Vector3 player = Game.LocalPlayer.Character.Position;
-            float dx = player.X - target.X;
-            float dy = player.Y - target.Y;
-            float length = (float)Math.Sqrt(dx * dx + dy * dy);
-            if (length < 1f)
-            {
-                dx = 1f;
-                dy = 0f;
-                length = 1f;
-            }
-
-            // Start 60 m from the target, on the player's side, facing the target.
-            Vector3 start = new Vector3(target.X + dx / length * 60f, target.Y + dy / length * 60f, target.Z);
-            float heading = (float)(Math.Atan2(dx / length, -dy / length) * 180.0 / Math.PI);
-            if (heading < 0f)
-            {
-                heading += 360f;
-            }
-
-            Vehicle vehicle = RageHost.SpawnVehicle(vehicleModel, start, heading);
+            Vehicle vehicle = RageHost.SpawnResponder(vehicleModel, pedModel, crew, target);
             Vehicles.Add(vehicle);
-            Ped driver = null;
-            for (int seat = -1; seat < crew - 1; seat++)
-            {
-                Ped officer = RageHost.SpawnPed(pedModel, start, heading);
-                RageHost.SetSeat(officer, vehicle, seat);
-                Officers.Add(officer);
-                driver = driver ?? officer;
-            }
-
-            NativeFunction.Natives.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE(driver, vehicle, target.X, target.Y, target.Z, 20f, 786603, 10f);
+            Officers.AddRange(vehicle.Occupants);
             RageHost.Print("ub", call + ": " + vehicleModel + " with " + crew + " x " + pedModel + " responding to " + target.X.ToString("0.0") + ", " + target.Y.ToString("0.0") + ", " + target.Z.ToString("0.0"));
         }
 
