@@ -3,6 +3,7 @@
 // command a line from standard input between frames (see the README's "Start" section).
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -21,6 +22,18 @@ namespace GameHost
         private static readonly string GameFolder = AppDomain.CurrentDomain.BaseDirectory;
         private static readonly string PluginsFolder = Path.Combine(GameFolder, "Plugins", "LSPDFR");
         private static readonly BlockingCollection<string> Commands = new BlockingCollection<string>();
+        private static readonly Dictionary<Keys, Keys[]> Modifiers = new Dictionary<Keys, Keys[]>
+        {
+            [Keys.ControlKey] = new[] { Keys.ControlKey, Keys.LControlKey },
+            [Keys.LControlKey] = new[] { Keys.ControlKey, Keys.LControlKey },
+            [Keys.RControlKey] = new[] { Keys.ControlKey, Keys.RControlKey },
+            [Keys.ShiftKey] = new[] { Keys.ShiftKey, Keys.LShiftKey },
+            [Keys.LShiftKey] = new[] { Keys.ShiftKey, Keys.LShiftKey },
+            [Keys.RShiftKey] = new[] { Keys.ShiftKey, Keys.RShiftKey },
+            [Keys.Menu] = new[] { Keys.Menu, Keys.LMenu },
+            [Keys.LMenu] = new[] { Keys.Menu, Keys.LMenu },
+            [Keys.RMenu] = new[] { Keys.Menu, Keys.RMenu },
+        };
 
         private static int Main(string[] args)
         {
@@ -122,13 +135,18 @@ namespace GameHost
                         RageHost.Run(Int(words, 1));
                         break;
                     case "press":
-                        RageHost.Press(Key(words));
+                        Array.ForEach(Key(words), RageHost.KeyDown);
+                        Step();
+                        Step();
+                        Step();
+                        Array.ForEach(Key(words), RageHost.KeyUp);
+                        Step();
                         break;
                     case "hold":
-                        RageHost.KeyDown(Key(words));
+                        Array.ForEach(Key(words), RageHost.KeyDown);
                         break;
                     case "release":
-                        RageHost.KeyUp(Key(words));
+                        Array.ForEach(Key(words), RageHost.KeyUp);
                         break;
                     case "console":
                         if (!RageHost.RunConsoleCommand(Word(words, 1)))
@@ -137,10 +155,19 @@ namespace GameHost
                         }
                         break;
                     case "type":
-                        RageHost.TypeLine(rest);
-                        break;
                     case "cancel":
-                        RageHost.CancelKeyboard();
+                        if (!RageHost.IsKeyboardOpen)
+                        {
+                            throw new ArgumentException("no on-screen keyboard is open");
+                        }
+                        if (words[0].ToLowerInvariant() == "type")
+                        {
+                            RageHost.TypeLine(rest);
+                        }
+                        else
+                        {
+                            RageHost.CancelKeyboard();
+                        }
                         break;
                     case "player":
                         MovePlayer(Position(words, 1));
@@ -157,8 +184,13 @@ namespace GameHost
                         break;
                     case "siren":
                         Vehicle current = RageHost.Player.CurrentVehicle ?? throw new ArgumentException("the player is not in a vehicle");
-                        RageHost.SetSiren(current, OnOff(Word(words, 1)));
-                        Reply("siren " + words[1].ToLowerInvariant() + " on vehicle " + current.Handle);
+                        string state = Word(words, 1).ToLowerInvariant();
+                        if (state != "on" && state != "off")
+                        {
+                            throw new ArgumentException("siren on or siren off");
+                        }
+                        RageHost.SetSiren(current, state == "on");
+                        Reply("vehicle " + current.Handle + " siren " + state);
                         break;
                     case "spawn":
                         Spawn(words);
@@ -192,9 +224,9 @@ namespace GameHost
                         break;
                 }
             }
-            catch (ArgumentException ex)
+            catch (Exception ex)
             {
-                Reply("error: " + ex.Message);
+                Reply("error: " + (ex is ArgumentException ? ex.Message : ex.ToString()));
             }
             return true;
         }
@@ -297,28 +329,16 @@ namespace GameHost
             return new Vector3(Float(words, index), Float(words, index + 1), Float(words, index + 2));
         }
 
-        private static bool OnOff(string word)
-        {
-            switch (word.ToLowerInvariant())
-            {
-                case "on":
-                    return true;
-                case "off":
-                    return false;
-                default:
-                    throw new ArgumentException("on or off, not " + word);
-            }
-        }
-
-        // A System.Windows.Forms.Keys name, case-insensitive; numbers are refused.
-        private static Keys Key(string[] words)
+        // A System.Windows.Forms.Keys name, case-insensitive; numbers are refused. As on a real keyboard, a
+        // Ctrl, Shift or Alt key is down both as the generic key and as its side (the generic one is the left).
+        private static Keys[] Key(string[] words)
         {
             string name = Word(words, 1);
             if (!char.IsLetter(name[0]) || !Enum.TryParse(name, true, out Keys key))
             {
                 throw new ArgumentException("unknown key " + name);
             }
-            return key;
+            return Modifiers.TryGetValue(key, out Keys[] keys) ? keys : new[] { key };
         }
 
         internal static string Describe(Vector3 position)
