@@ -547,16 +547,16 @@ namespace CalloutResponse.Core.Menus
                 return;
             }
 
+            // A modifier seen on any tick is remembered, so releasing Ctrl/Alt/Shift a moment
+            // before the main key still binds the combination.
+            System.Windows.Forms.Keys heldModifier = GetHeldModifierKey();
+            if (heldModifier != System.Windows.Forms.Keys.None)
+                _capturedModifierDuringHotkeyCapture = heldModifier;
+
             foreach (System.Windows.Forms.Keys key in BindableKeys)
             {
                 if (!Rage.Game.IsKeyDown(key))
                     continue;
-
-                // A modifier seen on any tick is remembered, so releasing Ctrl/Alt/Shift a moment
-                // before the main key still binds the combination.
-                System.Windows.Forms.Keys heldModifier = GetHeldModifierKey();
-                if (heldModifier != System.Windows.Forms.Keys.None)
-                    _capturedModifierDuringHotkeyCapture = heldModifier;
 
                 System.Windows.Forms.Keys chosenModifier = _capturedModifierDuringHotkeyCapture != System.Windows.Forms.Keys.None
                     ? _capturedModifierDuringHotkeyCapture
@@ -613,15 +613,15 @@ namespace CalloutResponse.Core.Menus
         /// </summary>
         private static System.Windows.Forms.Keys GetHeldModifierKey()
         {
-            if (EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.LControlKey))
+            if (EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.ControlKey))
                 return EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.RControlKey) && !EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.LControlKey)
                     ? System.Windows.Forms.Keys.RControlKey
                     : System.Windows.Forms.Keys.LControlKey;
-            if (EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.LShiftKey))
+            if (EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.ShiftKey))
                 return EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.RShiftKey) && !EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.LShiftKey)
                     ? System.Windows.Forms.Keys.RShiftKey
                     : System.Windows.Forms.Keys.LShiftKey;
-            if (EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.LMenu))
+            if (EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.Menu))
                 return EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.RMenu) && !EntryPoint.IsModifierKeyDown(System.Windows.Forms.Keys.LMenu)
                     ? System.Windows.Forms.Keys.RMenu
                     : System.Windows.Forms.Keys.LMenu;

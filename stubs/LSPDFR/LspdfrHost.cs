@@ -117,6 +117,17 @@ namespace LSPD_First_Response.Mod.API
                 return;
             }
 
+            // Going off duty ends the running callout and pursuit.
+            if (CurrentCallout != null)
+            {
+                FinishCallout();
+            }
+
+            if (ActivePursuit != null)
+            {
+                EndPursuit();
+            }
+
             foreach (Plugin plugin in Plugins)
             {
                 try

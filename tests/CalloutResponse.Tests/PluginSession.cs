@@ -73,6 +73,9 @@ namespace CalloutResponse.Tests
         public void Dispose()
         {
             LspdfrHost.GoOffDuty();
+            // The plugin's short-lived fibers (such as a pending announcement) finish, as they
+            // would in the game, before the world is reset.
+            RageHost.Run(700);
             RageHost.Reset(new Vector3(0f, 0f, 0f));
         }
     }
