@@ -159,6 +159,7 @@ namespace CalloutResponse.Core.Providers
             try
             {
                 BackupAPI.DismissAllBackupUnits(false);
+                Bootstrap.EntryPoint.ClearTrackedResponders();
                 statusMessage = "Dismissed active Policing Redefined backup units.";
                 return true;
             }

@@ -128,7 +128,9 @@ namespace Rage
         {
             Vector3 delta = goal - entity.position;
             float distance = delta.DistanceTo(Vector3.Zero);
-            float step = Math.Min(maxStep, distance - radius);
+            // Ends a little inside the stopping range, as the game's peds do, so a check against
+            // that same range sees the arrival.
+            float step = Math.Min(maxStep, distance - radius + 0.05f);
             if (step <= 0f)
             {
                 return;
