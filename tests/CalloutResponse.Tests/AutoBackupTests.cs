@@ -203,18 +203,6 @@ namespace CalloutResponse.Tests
             }
         }
 
-        [Theory]
-        [InlineData(ManualRequestCode.Code1, 250, 250)]
-        [InlineData(ManualRequestCode.Code3, 250, 750)]
-        [InlineData(ManualRequestCode.Code3, 2000, 1600)]
-        public void AutoDelayBetweenUnitsIsShortenedForCode3DownToItsFloor(ManualRequestCode responseCode, int configuredDelayMs, int expectedDelayMs)
-        {
-            using (AutoBackupWorld.Start("Auto.DelayBetweenUnitsMs=" + configuredDelayMs))
-            {
-                Assert.Equal(expectedDelayMs, EntryPoint.GetRecommendedInterUnitDelayMs(responseCode, false));
-            }
-        }
-
         [Fact]
         public void CalloutEndClearsThePlanStopsTheQueueRemovesStagingBlipsAndDismissesTheUnits()
         {

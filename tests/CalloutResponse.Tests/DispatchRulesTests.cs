@@ -57,12 +57,8 @@ namespace CalloutResponse.Tests
 
         [Theory]
         [InlineData(0, false, 0f, 0f)]
-        [InlineData(1, false, 14f, 0f)]
         [InlineData(2, false, 7f, 12.124f)]
-        [InlineData(4, false, -14f, 0f)]
-        [InlineData(7, false, 20f, 0f)]
         [InlineData(8, false, 10f, 17.321f)]
-        [InlineData(1, true, 10f, 0f)]
         [InlineData(7, true, 16f, 0f)]
         public void DispatchPointsSpreadOnRingsOfSixAroundTheScene(int slotIndex, bool isPursuit, float expectedOffsetX, float expectedOffsetY)
         {

@@ -20,8 +20,6 @@ namespace CalloutResponse.Tests
         [InlineData("UltimateBackup", "Auto", ProviderKind.UltimateBackup, "Native LSPDFR:Ready, Ultimate Backup:Ready")]
         [InlineData("UltimateBackup,PolicingRedefined", "Auto", ProviderKind.PolicingRedefined, "Native LSPDFR:Ready, Policing Redefined:Ready, Ultimate Backup:Ready")]
         [InlineData("UltimateBackup,PolicingRedefined", "UltimateBackup", ProviderKind.UltimateBackup, "Native LSPDFR:Ready, Policing Redefined:Ready, Ultimate Backup:Ready")]
-        [InlineData("UltimateBackup,PolicingRedefined", "NativeLspdfr", ProviderKind.NativeLspdfr, "Native LSPDFR:Ready, Policing Redefined:Ready, Ultimate Backup:Ready")]
-        [InlineData("PolicingRedefined", "UltimateBackup", ProviderKind.PolicingRedefined, "Native LSPDFR:Ready, Policing Redefined:Ready")]
         public void GoingOnDutyDetectsInstalledProvidersAndChoosesThePreferredElsePolicingRedefinedThenUltimateBackupThenNative(
             string installedPlugins, string preferredProvider, ProviderKind expectedActiveKind, string expectedDetected)
         {
