@@ -12,7 +12,8 @@ namespace CalloutResponse.Tests
 {
     /// <summary>
     /// Goes on duty with the plugin through the LSPDFR stand-in in a fresh world, with the given
-    /// Config.ini text (missing keys keep their defaults), and goes off duty on Dispose.
+    /// Config.ini text (missing keys keep their defaults) in an emptied Plugins/LSPDFR folder
+    /// unless it is kept, and goes off duty on Dispose.
     /// </summary>
     internal sealed class PluginSession : IDisposable
     {
@@ -21,10 +22,15 @@ namespace CalloutResponse.Tests
         public static readonly string DataFolder = Path.Combine(PluginsFolder, "CalloutResponse");
 
         public PluginSession(string configIni = null, params string[] installedPlugins)
+            : this(configIni, false, installedPlugins)
+        {
+        }
+
+        public PluginSession(string configIni, bool keepPluginsFolder, params string[] installedPlugins)
         {
             RageHost.Echo = false;
             RageHost.Reset(new Vector3(0f, 0f, 0f));
-            if (Directory.Exists(PluginsFolder))
+            if (!keepPluginsFolder && Directory.Exists(PluginsFolder))
             {
                 Directory.Delete(PluginsFolder, true);
             }
