@@ -42,7 +42,7 @@ namespace CalloutResponse.Tests
 
                 Ped suspect = RageHost.SpawnPed("a_m_y_hipster_01", new Vector3(10f, -25f, 0f));
                 AssertOrder(provider, unit, ManagedBackupUnitCommand.ArrestSuspect, " told to arrest the suspect.");
-                Assert.True(RageHost.RunUntil(() => WorldLine(suspect).Contains(" cuffed"), 5000), "the suspect was not arrested");
+                Assert.True(RageHost.RunUntil(() => PluginSession.WorldLine(suspect).Contains(" cuffed"), 5000), "the suspect was not arrested");
 
                 Assert.True(provider.TryDismissUnit(unit.UnitId, out string statusMessage), statusMessage);
                 Assert.Equal(unit.DisplayName + " dismissed.", statusMessage);
@@ -185,11 +185,6 @@ namespace CalloutResponse.Tests
         {
             Assert.False(provider.TryIssueUnitCommand(unit.UnitId, command, out string statusMessage));
             Assert.Equal(expectedMessage, statusMessage);
-        }
-
-        private static string WorldLine(Ped ped)
-        {
-            return RageHost.DescribeWorld().Split('\n').First(line => line.StartsWith("ped " + ped.Handle + " ", StringComparison.Ordinal));
         }
     }
 }

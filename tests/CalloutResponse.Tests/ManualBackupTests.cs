@@ -40,18 +40,18 @@ namespace CalloutResponse.Tests
                 Assert.True(PluginSession.Printed("[menu]   Provider  Native LSPDFR  (disabled)"));
                 Assert.True(PluginSession.Printed("[menu]   Active Responders  0/10  (disabled)"));
                 Assert.True(PluginSession.Printed("[menu]   Queued Requests  0  (disabled)"));
-                Press(Keys.Down, 2);
+                PluginSession.Press(Keys.Down, 2);
                 PluginSession.WaitFor("[menu]   Matched phrase/profile: armed robbery.");
 
                 // Code 3 SWAT by Enter on the request type, then Code 3 local patrol by "Dispatch Selected Unit".
-                Press(Keys.Down, 4);
-                Press(Keys.Right, 2);
-                Press(Keys.Down, 1);
-                Press(Keys.Right, 2);
-                Press(Keys.Enter, 1);
-                Press(Keys.Left, 2);
-                Press(Keys.Down, 1);
-                Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Down, 4);
+                PluginSession.Press(Keys.Right, 2);
+                PluginSession.Press(Keys.Down, 1);
+                PluginSession.Press(Keys.Right, 2);
+                PluginSession.Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Left, 2);
+                PluginSession.Press(Keys.Down, 1);
+                PluginSession.Press(Keys.Enter, 1);
 
                 PluginSession.WaitFor(NotificationPrefix + "Dispatch: 2 units en route.", 2000);
                 Assert.False(PluginSession.Printed("Dispatch: 1 unit en route."));
@@ -79,18 +79,18 @@ namespace CalloutResponse.Tests
                 LspdfrHost.AcceptCallout("Shoplifting", new Vector3(300f, 0f, 0f), "Shoplifting", "Shoplifter at the store", null);
                 RageHost.Run(100);
                 RageHost.Press(Keys.N);
-                Press(Keys.Down, 8);
-                Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Down, 8);
+                PluginSession.Press(Keys.Enter, 1);
                 PluginSession.WaitFor(NotificationPrefix + "Patrol queued until you are within 100m.");
                 PluginSession.WaitFor("[menu]   Queued Requests  1  (disabled)");
 
-                Press(Keys.Down, 1);
-                Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Down, 1);
+                PluginSession.Press(Keys.Enter, 1);
                 PluginSession.WaitFor(NotificationPrefix + "Queued manual backup requests cleared.");
                 PluginSession.WaitFor("[menu] > Clear Queued Manual Requests  Empty  (disabled)");
 
-                Press(Keys.Up, 1);
-                Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Up, 1);
+                PluginSession.Press(Keys.Enter, 1);
                 RageHost.Run(300);
                 Assert.Empty(World.GetAllVehicles());
 
@@ -99,8 +99,8 @@ namespace CalloutResponse.Tests
                 Assert.Single(World.GetAllVehicles());
                 Assert.Equal(1, EntryPoint.ResponderTracker.ActiveRequestedCount);
 
-                Press(Keys.Down, 2);
-                Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Down, 2);
+                PluginSession.Press(Keys.Enter, 1);
                 PluginSession.WaitFor(NotificationPrefix + "Dismissed responders across: Native LSPDFR");
                 Assert.Empty(World.GetAllVehicles());
                 PluginSession.WaitFor("[menu]   Active Responders  0/10  (disabled)");
@@ -118,8 +118,8 @@ namespace CalloutResponse.Tests
                 LspdfrHost.AcceptCallout("Shoplifting", new Vector3(sceneX, 0f, 0f), "Shoplifting", "Shoplifter at the store", null);
                 RageHost.Run(100);
                 RageHost.Press(Keys.N);
-                Press(Keys.Down, 8);
-                Press(Keys.Enter, 2);
+                PluginSession.Press(Keys.Down, 8);
+                PluginSession.Press(Keys.Enter, 2);
                 PluginSession.WaitFor(NotificationPrefix + expectedNotice);
                 Assert.Equal(expectedVehicles, World.GetAllVehicles().Length);
             }
@@ -133,8 +133,8 @@ namespace CalloutResponse.Tests
                 LspdfrHost.AcceptCallout("Shoplifting", new Vector3(100f, 0f, 0f), "Shoplifting", "Shoplifter at the store", null);
                 RageHost.Run(100);
                 RageHost.Press(Keys.N);
-                Press(Keys.Down, 8);
-                Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Down, 8);
+                PluginSession.Press(Keys.Enter, 1);
                 PluginSession.WaitFor("[menu]   Active Responders  1/10  (disabled)");
                 string statusMessage;
                 Assert.True(EntryPoint.Providers.OfType<NativeLspdfrProvider>().Single().RequestUnit(new Vector3(100f, 0f, 0f), ResponseUnitKind.Patrol, ManualRequestCode.Code1, out statusMessage));
@@ -187,18 +187,18 @@ namespace CalloutResponse.Tests
                 File.WriteAllText(Path.Combine(PluginSession.DataFolder, "CallsignRules.ini"), "[WordPools]\nPatrol=ZULU\n[ServicePrefixes]\nAmbulance=MEDIC\n");
                 RageHost.RunConsoleCommand("CRConfig");
                 PluginSession.WaitFor("[menu] > General");
-                Press(Keys.Down, 4);
-                Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Down, 4);
+                PluginSession.Press(Keys.Enter, 1);
                 PluginSession.WaitFor(NotificationPrefix + "Callout Response data reloaded.");
-                Press(Keys.Escape, 1);
+                PluginSession.Press(Keys.Escape, 1);
 
                 LspdfrHost.AcceptCallout("Stabbing", new Vector3(100f, 0f, 0f), "Stabbing", null, null);
                 RageHost.Run(100);
                 RageHost.Press(Keys.N);
-                Press(Keys.Down, 7);
-                Press(Keys.Enter, 1);
-                Press(Keys.Right, 3);
-                Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Down, 7);
+                PluginSession.Press(Keys.Enter, 1);
+                PluginSession.Press(Keys.Right, 3);
+                PluginSession.Press(Keys.Enter, 1);
 
                 PluginSession.WaitFor(NotificationPrefix + "Dispatch: 2 units en route.", 2000);
                 Assert.Contains(RageHost.Output, line => Regex.IsMatch(line, @"^\[log\] \[CalloutResponse\] Dispatch: Units assigned to Stabbing:~n~[1-9]-ZULU-(1\d|2[0-4])~n~MEDIC-([1-9]|1[0-6])$"));
@@ -213,14 +213,6 @@ namespace CalloutResponse.Tests
         {
             File.Delete(Path.Combine(PluginSession.DataFolder, "CallsignRules.ini"));
             EntryPoint.ReloadConfig();
-        }
-
-        private static void Press(Keys key, int times)
-        {
-            for (int i = 0; i < times; i++)
-            {
-                RageHost.Press(key);
-            }
         }
     }
 }

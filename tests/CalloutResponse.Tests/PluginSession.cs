@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using CalloutResponse.Core.Bootstrap;
 using LSPD_First_Response.Mod.API;
 using Rage;
@@ -74,6 +75,23 @@ namespace CalloutResponse.Tests
         public static void WaitFor(string text, int timeoutMs = 5000)
         {
             Assert.True(RageHost.RunUntil(() => Printed(text), timeoutMs), "not printed: " + text + Environment.NewLine + string.Join(Environment.NewLine, RageHost.Output.Reverse().Take(30).Reverse()));
+        }
+
+        public static void Press(Keys key, int times)
+        {
+            for (int i = 0; i < times; i++)
+            {
+                RageHost.Press(key);
+            }
+        }
+
+        /// <summary>
+        /// The entity's line in the stand-in's world listing (seat, siren, cuffs, task).
+        /// </summary>
+        public static string WorldLine(Entity entity)
+        {
+            string prefix = (entity is Ped ? "ped " : "vehicle ") + entity.Handle + " ";
+            return RageHost.DescribeWorld().Split('\n').First(line => line.StartsWith(prefix, StringComparison.Ordinal));
         }
 
         public void Dispose()

@@ -46,7 +46,7 @@ namespace CalloutResponse.Tests
             using (new PluginSession(ManualOnlyConfig, plugins))
             {
                 AcceptCalloutAndOpenManualMenu();
-                Press(Keys.Down, 7);
+                PluginSession.Press(Keys.Down, 7);
                 for (int kind = 0; kind < 6; kind++)
                 {
                     if (kind > 0)
@@ -63,7 +63,7 @@ namespace CalloutResponse.Tests
                 PluginSession.WaitFor("Active Responders  " + expectedUnits + "/10");
 
                 RageHost.ClearOutput();
-                Press(Keys.Down, 3);
+                PluginSession.Press(Keys.Down, 3);
                 RageHost.Press(Keys.Enter);
 
                 PluginSession.WaitFor("[notify] ~b~Callout Response~s~~n~Dismissed responders across: ");
@@ -87,7 +87,7 @@ namespace CalloutResponse.Tests
             using (new PluginSession(config))
             {
                 AcceptCalloutAndOpenManualMenu();
-                Press(Keys.Down, 8);
+                PluginSession.Press(Keys.Down, 8);
                 RageHost.Press(Keys.Enter);
                 RageHost.Press(Keys.Enter);
                 PluginSession.WaitFor("en route.");
@@ -212,14 +212,6 @@ namespace CalloutResponse.Tests
             RageHost.Run(100);
             RageHost.Press(Keys.N);
             PluginSession.WaitFor("[menu] Manual Backup Request");
-        }
-
-        private static void Press(Keys key, int times)
-        {
-            for (int i = 0; i < times; i++)
-            {
-                RageHost.Press(key);
-            }
         }
 
         private static int CountBlips(string attachedTo)

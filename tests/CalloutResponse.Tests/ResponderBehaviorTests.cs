@@ -77,19 +77,14 @@ namespace CalloutResponse.Tests
             return vehicle;
         }
 
-        private static string WorldLine(Vehicle vehicle)
-        {
-            return RageHost.DescribeWorld().Split('\n').First(line => line.StartsWith("vehicle " + vehicle.Handle + " ", StringComparison.Ordinal));
-        }
-
         private static bool SirenOn(Vehicle vehicle)
         {
-            return WorldLine(vehicle).Contains(" siren on");
+            return PluginSession.WorldLine(vehicle).Contains(" siren on");
         }
 
         private static bool Muted(Vehicle vehicle)
         {
-            return WorldLine(vehicle).Contains("(muted)");
+            return PluginSession.WorldLine(vehicle).Contains("(muted)");
         }
     }
 }
