@@ -258,7 +258,7 @@ namespace CalloutResponse.Core.Bootstrap
 
         internal static void ReloadProviders()
         {
-            Providers = BackupProviderLoader.LoadAllProviders();
+            Providers = BackupProviderLoader.LoadAllProviders(Providers?.OfType<NativeLspdfrProvider>().FirstOrDefault());
             ActiveProvider = BackupProviderLoader.SelectProvider(
                 Providers,
                 Config != null ? Config.PreferredProvider : Core.Providers.ProviderKind.Auto);

@@ -32,13 +32,13 @@ namespace CalloutResponse.Core.Providers
         /// <summary>
         /// The native provider is always attempted first, and the optional wrappers are added only
         /// when their plugin assembly is loaded, so a missing plugin never touches wrapper types at
-        /// load time.
+        /// load time. A running native provider is kept, so the units it tracks stay managed.
         /// </summary>
-        public static IReadOnlyList<IBackupProvider> LoadAllProviders()
+        public static IReadOnlyList<IBackupProvider> LoadAllProviders(NativeLspdfrProvider runningNativeProvider = null)
         {
             var providers = new List<IBackupProvider>();
 
-            AddBuiltInProvider(providers, new NativeLspdfrProvider(), "Native LSPDFR");
+            AddBuiltInProvider(providers, runningNativeProvider ?? new NativeLspdfrProvider(), "Native LSPDFR");
 
             bool prPluginPresent = IsPluginLoaded("PolicingRedefined");
             if (prPluginPresent)

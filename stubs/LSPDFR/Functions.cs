@@ -128,7 +128,7 @@ namespace LSPD_First_Response.Mod.API
                     crewModel = "s_m_y_fireman_01";
                     break;
                 case EBackupUnitType.Coroner:
-                    vehicleModel = "speedo";
+                    vehicleModel = "coroner";
                     crewModel = "s_m_m_doctor_01";
                     break;
                 default:

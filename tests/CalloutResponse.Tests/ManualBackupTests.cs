@@ -107,6 +107,29 @@ namespace CalloutResponse.Tests
             }
         }
 
+        [Fact]
+        public void NativeUnitsSentBeforeASettingsReloadAreStillDismissed()
+        {
+            using (new PluginSession(ManualConfig))
+            {
+                LspdfrHost.AcceptCallout("Shoplifting", new Vector3(0f, 20f, 0f), "Shoplifting", "Shoplifter at the store", null);
+                RageHost.Run(100);
+                RageHost.Press(Keys.N);
+                PluginSession.Press(Keys.Down, 8);
+                PluginSession.Press(Keys.Enter, 2);
+                PluginSession.WaitFor("[menu]   Active Responders  2/10  (disabled)", 2000);
+
+                ReloadFromSettingsMenu();
+
+                RageHost.Press(Keys.N);
+                PluginSession.Press(Keys.Down, 2);
+                PluginSession.Press(Keys.Enter, 1);
+                PluginSession.WaitFor(NotificationPrefix + "Dismissed responders across: Native LSPDFR");
+                Assert.Empty(World.GetAllVehicles());
+                PluginSession.WaitFor("[menu]   Active Responders  0/10  (disabled)");
+            }
+        }
+
         [Theory]
         [InlineData("DelayBetweenUnitsMs=3000\n", 100f, "Manual dispatch is cooling down between unit requests.", 1)]
         [InlineData("DelayBetweenUnitsMs=0\nMaxUnits=1\n", 100f, "Manual backup limit reached: 1/1 responders are already active or queued.", 1)]
@@ -185,12 +208,7 @@ namespace CalloutResponse.Tests
             using (new PluginSession(ManualConfig))
             {
                 File.WriteAllText(Path.Combine(PluginSession.DataFolder, "CallsignRules.ini"), "[WordPools]\nPatrol=ZULU\n[ServicePrefixes]\nAmbulance=MEDIC\n");
-                RageHost.RunConsoleCommand("CRConfig");
-                PluginSession.WaitFor("[menu] > General");
-                PluginSession.Press(Keys.Down, 4);
-                PluginSession.Press(Keys.Enter, 1);
-                PluginSession.WaitFor(NotificationPrefix + "Callout Response data reloaded.");
-                PluginSession.Press(Keys.Escape, 1);
+                ReloadFromSettingsMenu();
 
                 LspdfrHost.AcceptCallout("Stabbing", new Vector3(100f, 0f, 0f), "Stabbing", null, null);
                 RageHost.Run(100);
@@ -204,6 +222,19 @@ namespace CalloutResponse.Tests
                 Assert.Contains(RageHost.Output, line => Regex.IsMatch(line, @"^\[log\] \[CalloutResponse\] Dispatch: Units assigned to Stabbing:~n~[1-9]-ZULU-(1\d|2[0-4])~n~MEDIC-([1-9]|1[0-6])$"));
                 RestoreDefaultCallsignRules();
             }
+        }
+
+        /// <summary>
+        /// "Reload from Data" in the settings menu, which is then closed.
+        /// </summary>
+        private static void ReloadFromSettingsMenu()
+        {
+            RageHost.RunConsoleCommand("CRConfig");
+            PluginSession.WaitFor("[menu] > General");
+            PluginSession.Press(Keys.Down, 4);
+            PluginSession.Press(Keys.Enter, 1);
+            PluginSession.WaitFor(NotificationPrefix + "Callout Response data reloaded.");
+            PluginSession.Press(Keys.Escape, 1);
         }
 
         /// <summary>

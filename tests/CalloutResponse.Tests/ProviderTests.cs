@@ -37,7 +37,7 @@ namespace CalloutResponse.Tests
         /// removes them all and counts the responders back to zero.
         /// </summary>
         [Theory]
-        [InlineData("", "police,police,riot,ambulance,firetruk,speedo")]
+        [InlineData("", "police,police,riot,ambulance,firetruk,coroner")]
         [InlineData("UltimateBackup", "police,sheriff,riot,ambulance,firetruk")]
         [InlineData("PolicingRedefined", "police,sheriff,riot,ambulance,firetruk,coroner")]
         public void ManualMenuSendsEveryUnitKindThroughTheChosenProviderAndDismissAllRemovesThem(string installedPlugin, string expectedVehicleModels)

@@ -40,7 +40,7 @@ namespace CalloutResponse.Tests
 
         [Theory]
         [InlineData("PromptRelease", "true", "true", "Armed robbery at the bank", "EMS", "police")]
-        [InlineData("PromptRelease", "true", "true", "Vehicle fire on the freeway", "", "ambulance,firetruk,police,speedo")]
+        [InlineData("PromptRelease", "true", "true", "Vehicle fire on the freeway", "", "ambulance,coroner,firetruk,police")]
         [InlineData("SafetyRelease", "false", "true", "Vehicle fire on the freeway", "coroner,fire", "ambulance,police")]
         [InlineData("SafetyRelease", "false", "false", "Vehicle fire on the freeway", "coroner", "ambulance,firetruk,police")]
         public void ReleaseModeDecidesWhichUnitsAreHeldAtStaging(string releaseMode, string stageEms, string stageFire, string calloutText, string expectedHeld, string expectedSent)
