@@ -1101,6 +1101,7 @@ namespace CalloutResponse.Core.Bootstrap
                 _isRunning = true;
                 PrPaths.EnsurePluginDirectory();
                 Config = PrConfig.Load();
+                _callsignRules = Audio.CallsignRuleSet.Load();
                 ReloadPriorityData();
                 ReloadProviders();
                 _lastKnownConfigWriteUtc = GetConfigWriteTimeUtc();

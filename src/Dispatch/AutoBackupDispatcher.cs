@@ -135,11 +135,12 @@ namespace CalloutResponse.Core.Dispatch
             public DateTime CreatedUtc;
 
             /// <summary>
-            /// Counts units still waiting on the roll-in prompt. CapPlanToAvailableSlots subtracts
-            /// this from the free slots. Either list may be null and counts as zero.
+            /// Counts units still waiting on the roll-in prompt; law units stop counting once their
+            /// stage is accepted. CapPlanToAvailableSlots subtracts this from the free slots.
+            /// Either list may be null and counts as zero.
             /// </summary>
             public int PendingCount =>
-                (LawRequests != null ? LawRequests.Count : 0) +
+                (CurrentStage == StagedRollInStage.Law && LawRequests != null ? LawRequests.Count : 0) +
                 (ServiceRequests != null ? ServiceRequests.Count : 0);
         }
 
@@ -568,6 +569,7 @@ namespace CalloutResponse.Core.Dispatch
             if (_pendingDispatch != null && !_pendingDispatch.Started)
             {
                 _pendingDispatch = null;
+                ClearPendingStagingPreview();
                 EntryPoint.DebugNotify("Cleared queued scene auto backup because an active pursuit is now being handled.");
             }
 
@@ -1211,6 +1213,7 @@ namespace CalloutResponse.Core.Dispatch
         private void HoldCurrentStagedRollInStage(string message)
         {
             ClearStagedRollInPrompt();
+            ClearPendingStagingPreview();
             EntryPoint.DebugNotify(message);
             // Holding drops the whole package, including a Services stage not yet shown. Those
             // units are not dispatched later by this path.

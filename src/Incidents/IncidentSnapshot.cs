@@ -45,7 +45,7 @@ namespace CalloutResponse.Core.Incidents
         public string BuildMenuSnapshot()
         {
             return string.Format("Callout={0} | Priority={1} | Phrase={2} | Category={3} | Provider={4} | Responders={5}",
-                string.IsNullOrWhiteSpace(FriendlyName) ? CalloutName ?? "None" : FriendlyName,
+                string.IsNullOrWhiteSpace(FriendlyName) ? (string.IsNullOrWhiteSpace(CalloutName) ? "None" : CalloutName) : FriendlyName,
                 MatchedPriority,
                 string.IsNullOrWhiteSpace(MatchedPhrase) ? "None" : MatchedPhrase,
                 string.IsNullOrWhiteSpace(MatchedCategory) ? "None" : MatchedCategory,

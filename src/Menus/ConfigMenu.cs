@@ -834,7 +834,8 @@ namespace CalloutResponse.Core.Menus
 
         /// <summary>
         /// Keeps each tier's min &lt;= max from the side being edited, then clamps all tiers to Max
-        /// Active Units. MarkDirty is reached only for the eight unit scrollers.
+        /// Active Units and reloads the scrollers. MarkDirty is reached only for the eight unit
+        /// scrollers.
         /// </summary>
         private void PriorityMenu_OnScrollerChange(UIMenu sender, UIMenuScrollerItem item, int oldIndex, int newIndex)
         {
@@ -917,6 +918,7 @@ namespace CalloutResponse.Core.Menus
                 return;
 
             NormalizeAutoUnitRanges();
+            RefreshMenuValues();
             MarkDirty();
         }
 
@@ -960,6 +962,8 @@ namespace CalloutResponse.Core.Menus
                 return PromptAndApplyNumericValue(_maxUnitsItem, "Max Active Units", 1, 24, value =>
                 {
                     EntryPoint.Config.MaxActiveResponders = value;
+                    NormalizeAutoUnitRanges();
+                    RefreshMenuValues();
                 });
             if (selectedItem == _manualDelayItem)
                 return PromptAndApplyNumericValue(_manualDelayItem, "Manual Unit Delay", 0, 5000, value =>

@@ -351,7 +351,6 @@ namespace CalloutResponse.Core.Menus
             }
 
             _pendingRequests.Clear();
-            _nextQueuedDispatchAllowedAtUtc = DateTime.MinValue;
             Bootstrap.EntryPoint.Notify("Queued manual backup requests cleared.");
             Refresh();
         }
@@ -491,9 +490,7 @@ namespace CalloutResponse.Core.Menus
                 ? "Current matched priority for this callout: " + snapshot.MatchedPriority + "."
                 : "No matched priority is available yet.";
 
-            // matchedProfile already defaults to "General", so this check is false and the label
-            // is always "Matched".
-            _profileItem.RightLabel = string.IsNullOrWhiteSpace(matchedProfile) ? "General" : "Matched";
+            _profileItem.RightLabel = snapshot != null && !string.IsNullOrWhiteSpace(snapshot.MatchedPhrase) ? "Matched" : "General";
             _profileItem.Description = snapshot != null
                 ? "Matched phrase/profile: " + matchedProfile + "."
                 : "No matched profile is available yet.";

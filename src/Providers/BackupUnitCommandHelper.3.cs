@@ -98,19 +98,22 @@ namespace CalloutResponse.Core.Providers
                 var spikeHandle = CreateSpikeStripObject(assignment.AnchorPosition, assignment.Heading);
 
                 // The assignment may have been replaced or released while this fiber was moving
-                // the unit. The spike handle is therefore written to whatever entry is current for
-                // the unit, not to the local assignment object.
+                // the unit. The spike handle is then not written to any entry: the strip is
+                // deleted and the unit is left to its new orders.
                 lock (TacticalSync)
                 {
                     TacticalAssignment currentAssignment;
-                    if (TacticalAssignments.TryGetValue(assignment.UnitId, out currentAssignment) && currentAssignment != null)
+                    if (!TacticalAssignments.TryGetValue(assignment.UnitId, out currentAssignment) || !ReferenceEquals(currentAssignment, assignment))
                     {
-                        currentAssignment.SpikeObjectHandle = spikeHandle;
-                        // Vehicle and officer list are refreshed from the snapshot, so a later
-                        // release acts on the peds still alive at deployment time.
-                        currentAssignment.Vehicle = snapshot.Vehicle;
-                        currentAssignment.Officers = snapshot.Officers.Where(ped => ped).ToList();
+                        DeleteSpikeStripObject(spikeHandle);
+                        return;
                     }
+
+                    currentAssignment.SpikeObjectHandle = spikeHandle;
+                    // Vehicle and officer list are refreshed from the snapshot, so a later
+                    // release acts on the peds still alive at deployment time.
+                    currentAssignment.Vehicle = snapshot.Vehicle;
+                    currentAssignment.Officers = snapshot.Officers.Where(ped => ped).ToList();
                 }
 
                 if (leadOfficer)

@@ -68,9 +68,9 @@ namespace CalloutResponse.Core.Providers
                 }
             }
 
-            // The driver is excluded so that only the other officers are sent to board. Officers
-            // already seated in this vehicle are skipped, leaving their seat unchanged.
-            foreach (Ped ped in assignment.Officers.Where(ped => ped && ped != driver))
+            // Officers outside the vehicle are sent to board, a stand-in driver to the driver seat.
+            // Officers already seated in this vehicle are skipped, leaving their seat unchanged.
+            foreach (Ped ped in assignment.Officers.Where(ped => ped))
             {
                 if (ped.CurrentVehicle == assignment.Vehicle)
                 {
@@ -81,7 +81,7 @@ namespace CalloutResponse.Core.Providers
                 {
                     PrepareOfficer(ped);
                     NativeFunction.Natives.CLEAR_PED_TASKS(ped);
-                    NativeFunction.Natives.TASK_ENTER_VEHICLE(ped, assignment.Vehicle, 10000, -2, 2.0f, 1, 0);
+                    NativeFunction.Natives.TASK_ENTER_VEHICLE(ped, assignment.Vehicle, 10000, ped == driver ? -1 : -2, 2.0f, 1, 0);
                 }
                 catch
                 {

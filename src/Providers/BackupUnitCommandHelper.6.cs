@@ -63,8 +63,9 @@ namespace CalloutResponse.Core.Providers
             if (!driver)
                 return false;
 
-            // If passengers are in the managed backup vehicle, get them back in first.
-            foreach (var ped in snapshot.Officers.Where(ped => ped && ped.IsValid() && ped != driver))
+            // Officers outside the managed backup vehicle get back in first; a stand-in driver
+            // takes the driver seat.
+            foreach (var ped in snapshot.Officers.Where(ped => ped && ped.IsValid()))
             {
                 // Officers already inside are skipped so their seat isn't disturbed.
                 if (ped.CurrentVehicle == vehicle)
@@ -74,12 +75,20 @@ namespace CalloutResponse.Core.Providers
                 {
                     PrepareOfficer(ped);
                     NativeFunction.Natives.CLEAR_PED_TASKS(ped);
-                    NativeFunction.Natives.TASK_ENTER_VEHICLE(ped, vehicle, 10000, -2, 2.0f, 1, 0);
+                    NativeFunction.Natives.TASK_ENTER_VEHICLE(ped, vehicle, 10000, ped == driver ? -1 : -2, 2.0f, 1, 0);
                 }
                 catch
                 {
                     // Continue with driver move even if one passenger fails.
                 }
+            }
+
+            // The drive order waits until they are seated, up to the 10 s boarding timeout.
+            int boardingWaited = 0;
+            while (vehicle && boardingWaited < 10000 && snapshot.Officers.Any(ped => ped && ped.IsValid() && ped.CurrentVehicle != vehicle))
+            {
+                GameFiber.Sleep(250);
+                boardingWaited += 250;
             }
 
             try

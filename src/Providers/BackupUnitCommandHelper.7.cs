@@ -12,9 +12,10 @@ namespace CalloutResponse.Core.Providers
         /// </summary>
         private static int CreateSpikeStripObject(Vector3 position, float heading)
         {
+            uint model = 0;
             try
             {
-                uint model = NativeFunction.Natives.GET_HASH_KEY<uint>(SpikeStripModelName);
+                model = NativeFunction.Natives.GET_HASH_KEY<uint>(SpikeStripModelName);
                 if (model == 0)
                 {
                     return 0;
@@ -49,13 +50,20 @@ namespace CalloutResponse.Core.Providers
                 // Frozen after being placed on the ground, so the strip keeps that resting
                 // position and cannot be pushed away.
                 NativeFunction.Natives.FREEZE_ENTITY_POSITION(obj, true);
-                NativeFunction.Natives.SET_MODEL_AS_NO_LONGER_NEEDED(model);
 
                 return obj;
             }
             catch
             {
                 return 0;
+            }
+            finally
+            {
+                // The model request is let go on every path once it was made.
+                if (model != 0)
+                {
+                    NativeFunction.Natives.SET_MODEL_AS_NO_LONGER_NEEDED(model);
+                }
             }
         }
 

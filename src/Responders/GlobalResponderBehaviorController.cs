@@ -72,15 +72,14 @@ namespace CalloutResponse.Core.Responders
                 else
                 {
                     // Unmutes every candidate while cycling is off. Any state left from an earlier
-                    // cycling pass is dropped by the cleanup below, because those handles were
-                    // never added to the dictionary this pass.
+                    // cycling pass is dropped, and its vehicle unmuted, by the cleanup below.
                     SetMutedSirens(vehicle, false);
                 }
             }
 
-            // Forgets vehicles that left range, lost their driver or were deleted. Their mute flag
-            // is not reset here, so a unit that drives out while muted stays muted.
-            CleanupMissingStates(seenHandles);
+            // Forgets vehicles that left range, lost their driver or were deleted, unmuting those
+            // still in the world.
+            CleanupMissingStates(seenHandles, vehicles);
         }
 
         public void Dispose()
@@ -137,10 +136,11 @@ namespace CalloutResponse.Core.Responders
             SetMutedSirens(vehicle, state.Muted);
         }
 
-        private void CleanupMissingStates(HashSet<PoolHandle> seenHandles)
+        private void CleanupMissingStates(HashSet<PoolHandle> seenHandles, Vehicle[] vehicles)
         {
             if (_sirenStates.Count == 0) return;
             var missingHandles = _sirenStates.Keys.Where(handle => seenHandles == null || !seenHandles.Contains(handle)).ToList();
+            foreach (var vehicle in vehicles.Where(vehicle => vehicle && missingHandles.Contains(vehicle.Handle))) SetMutedSirens(vehicle, false);
             foreach (var handle in missingHandles) _sirenStates.Remove(handle);
         }
 

@@ -137,9 +137,22 @@ namespace CalloutResponse.Tests
                     Assert.Matches(@"^[1-9]-NORA-(1\d|2[0-4])$", EntryPoint.GenerateManagedUnitDisplayName(ResponseUnitKind.Swat));
                     Assert.Matches("^" + expectedAmbulancePrefix + "-([1-9]|1[0-6])$", EntryPoint.GenerateManagedUnitDisplayName(ResponseUnitKind.Ambulance));
                 }
+            }
+        }
 
-                File.Delete(rulesPath);
-                EntryPoint.ReloadConfig();
+        [Fact]
+        public void CallsignRulesOnDiskAreUsedFromTheStart()
+        {
+            if (Directory.Exists(PluginSession.PluginsFolder))
+            {
+                Directory.Delete(PluginSession.PluginsFolder, true);
+            }
+
+            Directory.CreateDirectory(PluginSession.DataFolder);
+            File.WriteAllText(Path.Combine(PluginSession.DataFolder, "CallsignRules.ini"), "[WordPools]\nPatrol=ZULU\n");
+            using (new PluginSession("[Auto]\nEnabled=false\n", keepPluginsFolder: true))
+            {
+                Assert.Matches(@"^[1-9]-ZULU-\d\d$", EntryPoint.GenerateManagedUnitDisplayName(ResponseUnitKind.Patrol));
             }
         }
     }

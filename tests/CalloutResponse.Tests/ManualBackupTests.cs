@@ -198,7 +198,6 @@ namespace CalloutResponse.Tests
                 PluginSession.WaitFor("[menu]   Priority  High  (disabled)");
                 Assert.True(PluginSession.Printed("[menu]   Provider  Native LSPDFR  (disabled)"));
                 Assert.Matches(@"^[1-9]-ZULU-\d\d$", EntryPoint.GenerateManagedUnitDisplayName(ResponseUnitKind.Patrol));
-                RestoreDefaultCallsignRules();
             }
         }
 
@@ -220,7 +219,6 @@ namespace CalloutResponse.Tests
 
                 PluginSession.WaitFor(NotificationPrefix + "Dispatch: 2 units en route.", 2000);
                 Assert.Contains(RageHost.Output, line => Regex.IsMatch(line, @"^\[log\] \[CalloutResponse\] Dispatch: Units assigned to Stabbing:~n~[1-9]-ZULU-(1\d|2[0-4])~n~MEDIC-([1-9]|1[0-6])$"));
-                RestoreDefaultCallsignRules();
             }
         }
 
@@ -235,15 +233,6 @@ namespace CalloutResponse.Tests
             PluginSession.Press(Keys.Enter, 1);
             PluginSession.WaitFor(NotificationPrefix + "Callout Response data reloaded.");
             PluginSession.Press(Keys.Escape, 1);
-        }
-
-        /// <summary>
-        /// The loaded callsign rules outlive the session, so later tests get the default ones back.
-        /// </summary>
-        private static void RestoreDefaultCallsignRules()
-        {
-            File.Delete(Path.Combine(PluginSession.DataFolder, "CallsignRules.ini"));
-            EntryPoint.ReloadConfig();
         }
     }
 }
