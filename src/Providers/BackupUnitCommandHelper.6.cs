@@ -30,6 +30,13 @@ namespace CalloutResponse.Core.Providers
                 // Clearing the driver's tasks first means the drive task replaces any current
                 // activity.
                 NativeFunction.Natives.CLEAR_PED_TASKS(driver);
+                // A stand-in driver on foot takes the driver seat first; a later pulse drives.
+                if (driver.CurrentVehicle != assignment.Vehicle)
+                {
+                    NativeFunction.Natives.TASK_ENTER_VEHICLE(driver, assignment.Vehicle, 10000, -1, 2.0f, 1, 0);
+                    return;
+                }
+
                 NativeFunction.Natives.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE(
                     driver,
                     assignment.Vehicle,
