@@ -22,13 +22,13 @@ namespace CalloutResponse.Core.Configuration
         public static string PluginFolderPath => PluginDataPath;
         public static string PriorityXmlPath => ResponseProfilesXmlPath;
         public static string CalloutPrioritiesXmlPath => ResponseProfilesXmlPath;
-        public static string NewDllPath { get => System.IO.Path.Combine(PluginsLspdfrPath, PublicDllName); }
-        public static string LegacyDllPath { get => System.IO.Path.Combine(PluginsLspdfrPath, LegacyDllName); }
+        public static string NewDllPath { get => Path.Combine(PluginsLspdfrPath, PublicDllName); }
+        public static string LegacyDllPath { get => Path.Combine(PluginsLspdfrPath, LegacyDllName); }
 
         public static bool IsLegacyDllPresent()
         {
             // Any file system error counts as not present.
-            try { return System.IO.File.Exists(LegacyDllPath); } catch { return false; }
+            try { return File.Exists(LegacyDllPath); } catch { return false; }
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace CalloutResponse.Core.Configuration
         {
             Directory.CreateDirectory(PluginDataPath);
 
-            // Migrazione da PriorityResponse\ se esistono file legacy
+            // Migrate from PriorityResponse\ when legacy files exist.
             MigrateLegacyFile(LegacyIniPath, IniPath);
             MigrateLegacyFile(LegacyPriorityXmlPath, ResponseProfilesXmlPath);
             MigrateLegacyFile(LegacyCallsignRulesPath, CallsignRulesPath);

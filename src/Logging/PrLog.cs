@@ -7,13 +7,13 @@ namespace CalloutResponse.Core.Logging
         public static void Info(string message)
         {
             // The prefix lets this plugin's lines be found in the shared game log.
-            Rage.Game.LogTrivial("[CalloutResponse] " + message);
+            Game.LogTrivial("[CalloutResponse] " + message);
         }
 
         public static void Error(string message)
         {
             // The extra tag separates error lines from info lines under the same prefix.
-            Rage.Game.LogTrivial("[CalloutResponse][ERROR] " + message);
+            Game.LogTrivial("[CalloutResponse][ERROR] " + message);
         }
     }
 }

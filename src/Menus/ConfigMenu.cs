@@ -32,7 +32,7 @@ namespace CalloutResponse.Core.Menus
         private readonly UIMenu _providersMenu;
         private readonly UIMenu _spawnMenu;
         private readonly UIMenu _autoMenu;
-        private readonly UIMenu _autoGeneralMenu;
+        private readonly UIMenu _pursuitEscalationMenu;
         private readonly UIMenu _stagingMenu;
         private readonly UIMenu _noPriorityMenu;
         private readonly UIMenu _lowPriorityMenu;
@@ -40,7 +40,7 @@ namespace CalloutResponse.Core.Menus
         private readonly UIMenu _highPriorityMenu;
         private readonly UIMenu _unitsMenu;
         private readonly UIMenu _integrationMenu;
-        private readonly UIMenu _debugMenu;
+        private readonly UIMenu _generalMenu;
         private readonly List<UIMenu> _allMenus;
         private readonly UIMenuItem _keybindsCategoryItem;
         private readonly UIMenuItem _providersCategoryItem;
@@ -48,10 +48,10 @@ namespace CalloutResponse.Core.Menus
         private readonly UIMenuItem _autoCategoryItem;
         private readonly UIMenuItem _unitsCategoryItem;
         private readonly UIMenuItem _integrationCategoryItem;
-        private readonly UIMenuItem _debugCategoryItem;
+        private readonly UIMenuItem _generalCategoryItem;
         private readonly UIMenuItem _saveItem;
         private readonly UIMenuItem _reloadItem;
-        private readonly UIMenuItem _autoGeneralCategoryItem;
+        private readonly UIMenuItem _pursuitEscalationCategoryItem;
         private readonly UIMenuItem _stagingCategoryItem;
         private readonly UIMenuItem _noPriorityCategoryItem;
         private readonly UIMenuItem _lowPriorityCategoryItem;
@@ -144,7 +144,7 @@ namespace CalloutResponse.Core.Menus
             _providersMenu = CreateMenu("Callout Response", "Providers & Status");
             _spawnMenu = CreateMenu("Callout Response", "Backup Settings");
             _autoMenu = CreateMenu("Callout Response", "Auto Backup");
-            _autoGeneralMenu = CreateMenu("Callout Response", "Pursuit Escalation");
+            _pursuitEscalationMenu = CreateMenu("Callout Response", "Pursuit Escalation");
             _stagingMenu = CreateMenu("Callout Response", "Staged Response");
             _noPriorityMenu = CreateMenu("Callout Response", "No Priority");
             _lowPriorityMenu = CreateMenu("Callout Response", "Low Priority");
@@ -152,10 +152,10 @@ namespace CalloutResponse.Core.Menus
             _highPriorityMenu = CreateMenu("Callout Response", "High Priority");
             _unitsMenu = CreateMenu("Callout Response", "Units & Lifecycle");
             _integrationMenu = CreateMenu("Callout Response", "Integration");
-            _debugMenu = CreateMenu("Callout Response", "General");
+            _generalMenu = CreateMenu("Callout Response", "General");
             // Show, Hide and IsVisible iterate this list. A menu left out of it would not be
             // hidden or counted as visible.
-            _allMenus = new List<UIMenu> { _rootMenu, _keybindsMenu, _providersMenu, _spawnMenu, _autoMenu, _autoGeneralMenu, _stagingMenu, _noPriorityMenu, _lowPriorityMenu, _mediumPriorityMenu, _highPriorityMenu, _unitsMenu, _integrationMenu, _debugMenu };
+            _allMenus = new List<UIMenu> { _rootMenu, _keybindsMenu, _providersMenu, _spawnMenu, _autoMenu, _pursuitEscalationMenu, _stagingMenu, _noPriorityMenu, _lowPriorityMenu, _mediumPriorityMenu, _highPriorityMenu, _unitsMenu, _integrationMenu, _generalMenu };
 
             foreach (UIMenu menu in _allMenus)
             {
@@ -169,7 +169,7 @@ namespace CalloutResponse.Core.Menus
             _autoCategoryItem = new UIMenuItem("Auto Backup", "Adjust automatic response behavior, ResponseProfiles.xml packages, and pursuit escalation.");
             _unitsCategoryItem = new UIMenuItem("Units & Lifecycle", "Legacy units submenu. Settings now live under General.");
             _integrationCategoryItem = new UIMenuItem("Integration", "Legacy integration submenu. Provider routing now lives under Providers.");
-            _debugCategoryItem = new UIMenuItem("General", "Adjust provider selection, notifications, unit readouts, lifecycle cleanup, and debug.");
+            _generalCategoryItem = new UIMenuItem("General", "Adjust provider selection, notifications, unit readouts, lifecycle cleanup, and debug.");
             _saveItem = new UIMenuItem("Save to Data", "Write the current in-memory config values and ResponseProfiles.xml matches to disk.");
             _reloadItem = new UIMenuItem("Reload from Data", "Discard unsaved menu changes and reload Config.ini plus ResponseProfiles.xml from disk.");
 
@@ -179,18 +179,18 @@ namespace CalloutResponse.Core.Menus
             ApplyAccent(_autoCategoryItem, AccentColor, Color.White);
             ApplyAccent(_unitsCategoryItem, AccentColor, Color.White);
             ApplyAccent(_integrationCategoryItem, AccentColor, Color.White);
-            ApplyAccent(_debugCategoryItem, AccentColor, Color.White);
+            ApplyAccent(_generalCategoryItem, AccentColor, Color.White);
             ApplyAccent(_saveItem, SaveColor, Color.White);
             ApplyAccent(_reloadItem, ReloadColor, Color.Black);
 
             // Main Callout Response console menu.
-            _rootMenu.AddItem(_debugCategoryItem);
+            _rootMenu.AddItem(_generalCategoryItem);
             _rootMenu.AddItem(_keybindsCategoryItem);
             _rootMenu.AddItem(_spawnCategoryItem);
             _rootMenu.AddItem(_saveItem);
             _rootMenu.AddItem(_reloadItem);
 
-            _rootMenu.BindMenuToItem(_debugMenu, _debugCategoryItem);
+            _rootMenu.BindMenuToItem(_generalMenu, _generalCategoryItem);
             _rootMenu.BindMenuToItem(_keybindsMenu, _keybindsCategoryItem);
             _rootMenu.BindMenuToItem(_spawnMenu, _spawnCategoryItem);
             _rootMenu.OnItemSelect += RootMenu_OnItemSelect;
@@ -226,9 +226,9 @@ namespace CalloutResponse.Core.Menus
 
             // Auto Backup catch-all submenu. Keeps general auto settings,
             // then separate category items for each priority tier.
-            _autoGeneralCategoryItem = new UIMenuItem("Pursuit Escalation", "Timed pursuit reinforcement and ambient pursuit backup settings.");
+            _pursuitEscalationCategoryItem = new UIMenuItem("Pursuit Escalation", "Timed pursuit reinforcement and ambient pursuit backup settings.");
             _stagingCategoryItem = new UIMenuItem("Staged Response", "Built-in staged response settings for patrol preview, EMS safety holds, and station-based fire/EMS staging.");
-            ApplyAccent(_autoGeneralCategoryItem, AccentColor, Color.White);
+            ApplyAccent(_pursuitEscalationCategoryItem, AccentColor, Color.White);
             ApplyAccent(_stagingCategoryItem, AccentColor, Color.White);
             _noPriorityCategoryItem = new UIMenuItem("No Priority", "Edit no-priority auto package size and ResponseProfiles.xml matches.");
             _lowPriorityCategoryItem = new UIMenuItem("Low Priority", "Edit low-priority auto package size and ResponseProfiles.xml matches.");
@@ -277,13 +277,13 @@ namespace CalloutResponse.Core.Menus
             _autoMenu.AddItem(_autoSwatItem);
             _autoMenu.AddItem(_autoDelayItem);
             _autoMenu.AddItem(_stagingCategoryItem);
-            _autoMenu.AddItem(_autoGeneralCategoryItem);
+            _autoMenu.AddItem(_pursuitEscalationCategoryItem);
             _autoMenu.AddItem(_noPriorityCategoryItem);
             _autoMenu.AddItem(_lowPriorityCategoryItem);
             _autoMenu.AddItem(_mediumPriorityCategoryItem);
             _autoMenu.AddItem(_highPriorityCategoryItem);
             _autoMenu.BindMenuToItem(_stagingMenu, _stagingCategoryItem);
-            _autoMenu.BindMenuToItem(_autoGeneralMenu, _autoGeneralCategoryItem);
+            _autoMenu.BindMenuToItem(_pursuitEscalationMenu, _pursuitEscalationCategoryItem);
             _autoMenu.BindMenuToItem(_noPriorityMenu, _noPriorityCategoryItem);
             _autoMenu.BindMenuToItem(_lowPriorityMenu, _lowPriorityCategoryItem);
             _autoMenu.BindMenuToItem(_mediumPriorityMenu, _mediumPriorityCategoryItem);
@@ -292,21 +292,21 @@ namespace CalloutResponse.Core.Menus
             _autoMenu.OnScrollerChange += AutoGeneralMenu_OnScrollerChange;
             _autoMenu.OnItemSelect += NumericMenu_OnItemSelect;
 
-            _autoGeneralMenu.AddItem(_pursuitEscalationEnabledItem);
-            _autoGeneralMenu.AddItem(_ambientPursuitBackupItem);
-            _autoGeneralMenu.AddItem(_promptAmbientPursuitBackupItem);
-            _autoGeneralMenu.AddItem(_automaticPursuitUpdatesItem);
-            _autoGeneralMenu.AddItem(_backupMimicLightsItem);
-            _autoGeneralMenu.AddItem(_aiSirenCycleItem);
-            _autoGeneralMenu.AddItem(_globalResponderScanRadiusItem);
-            _autoGeneralMenu.AddItem(_generalPatrolStatePercentItem);
-            _autoGeneralMenu.AddItem(_pursuitPatrolStatePercentItem);
-            _autoGeneralMenu.AddItem(_pursuitEscalationMinItem);
-            _autoGeneralMenu.AddItem(_pursuitEscalationMaxItem);
-            _autoGeneralMenu.AddItem(_pursuitMaxEscalationsItem);
-            _autoGeneralMenu.OnCheckboxChange += AutoGeneralMenu_OnCheckboxChange;
-            _autoGeneralMenu.OnScrollerChange += AutoGeneralMenu_OnScrollerChange;
-            _autoGeneralMenu.OnItemSelect += NumericMenu_OnItemSelect;
+            _pursuitEscalationMenu.AddItem(_pursuitEscalationEnabledItem);
+            _pursuitEscalationMenu.AddItem(_ambientPursuitBackupItem);
+            _pursuitEscalationMenu.AddItem(_promptAmbientPursuitBackupItem);
+            _pursuitEscalationMenu.AddItem(_automaticPursuitUpdatesItem);
+            _pursuitEscalationMenu.AddItem(_backupMimicLightsItem);
+            _pursuitEscalationMenu.AddItem(_aiSirenCycleItem);
+            _pursuitEscalationMenu.AddItem(_globalResponderScanRadiusItem);
+            _pursuitEscalationMenu.AddItem(_generalPatrolStatePercentItem);
+            _pursuitEscalationMenu.AddItem(_pursuitPatrolStatePercentItem);
+            _pursuitEscalationMenu.AddItem(_pursuitEscalationMinItem);
+            _pursuitEscalationMenu.AddItem(_pursuitEscalationMaxItem);
+            _pursuitEscalationMenu.AddItem(_pursuitMaxEscalationsItem);
+            _pursuitEscalationMenu.OnCheckboxChange += AutoGeneralMenu_OnCheckboxChange;
+            _pursuitEscalationMenu.OnScrollerChange += AutoGeneralMenu_OnScrollerChange;
+            _pursuitEscalationMenu.OnItemSelect += NumericMenu_OnItemSelect;
 
             _stagingMenu.AddItem(_stagedResponseEnabledItem);
             _stagingMenu.AddItem(_showStagingBlipsItem);
@@ -379,19 +379,19 @@ namespace CalloutResponse.Core.Menus
             _dispatchDebugItem = new UIMenuCheckboxItem("Dispatch Debug", false, "Show developer-facing dispatch details on screen. When inactive, debug details go to the log only.");
             _currentPlanItem = CreateReadOnly("Current Auto Plan");
 
-            _debugMenu.AddItem(_preferredProviderItem);
-            _debugMenu.AddItem(_activeProviderItem);
-            _debugMenu.AddItem(_providerStatusItem);
-            _debugMenu.AddItem(_showNotificationsItem);
-            _debugMenu.AddItem(_readOutUnitsItem);
-            _debugMenu.AddItem(_showVehicleBlipsItem);
-            _debugMenu.AddItem(_showOfficerBlipsItem);
-            _debugMenu.AddItem(_autoDismissItem);
-            _debugMenu.AddItem(_dispatchDebugItem);
-            _debugMenu.AddItem(_currentPlanItem);
+            _generalMenu.AddItem(_preferredProviderItem);
+            _generalMenu.AddItem(_activeProviderItem);
+            _generalMenu.AddItem(_providerStatusItem);
+            _generalMenu.AddItem(_showNotificationsItem);
+            _generalMenu.AddItem(_readOutUnitsItem);
+            _generalMenu.AddItem(_showVehicleBlipsItem);
+            _generalMenu.AddItem(_showOfficerBlipsItem);
+            _generalMenu.AddItem(_autoDismissItem);
+            _generalMenu.AddItem(_dispatchDebugItem);
+            _generalMenu.AddItem(_currentPlanItem);
 
-            _debugMenu.OnCheckboxChange += DebugMenu_OnCheckboxChange;
-            _debugMenu.OnScrollerChange += IntegrationMenu_OnScrollerChange;
+            _generalMenu.OnCheckboxChange += GeneralMenu_OnCheckboxChange;
+            _generalMenu.OnScrollerChange += IntegrationMenu_OnScrollerChange;
 
             ReloadEditedPriorityPhrasesFromDisk();
         }
@@ -1109,7 +1109,7 @@ namespace CalloutResponse.Core.Menus
             {
                 while (true)
                 {
-                    string input = PromptForPhraseInput("Callout Response", "Enter " + label + " (" + min + "-" + max + ").", 8);
+                    string input = PromptForKeyboardInput("Callout Response", "Enter " + label + " (" + min + "-" + max + ").", 8);
 
                     if (string.IsNullOrWhiteSpace(input))
                     {
@@ -1186,7 +1186,7 @@ namespace CalloutResponse.Core.Menus
             string input = null;
             try
             {
-                input = PromptForPhraseInput("Callout Response", "Type a new XML phrase and press Enter to confirm.", 64);
+                input = PromptForKeyboardInput("Callout Response", "Type a new XML phrase and press Enter to confirm.", 64);
             }
             finally
             {
@@ -1260,7 +1260,7 @@ namespace CalloutResponse.Core.Menus
             }
         }
 
-        private void DebugMenu_OnCheckboxChange(UIMenu sender, UIMenuCheckboxItem checkboxItem, bool isChecked)
+        private void GeneralMenu_OnCheckboxChange(UIMenu sender, UIMenuCheckboxItem checkboxItem, bool isChecked)
         {
             if (_suppressEvents)
                 return;
@@ -1478,7 +1478,7 @@ namespace CalloutResponse.Core.Menus
         /// status, or an exception, returns null, which callers treat as a cancel. The help text is
         /// hidden on every exit path, so the prompt never stays on screen.
         /// </summary>
-        private static string PromptForPhraseInput(string title, string prompt, int maxLength)
+        private static string PromptForKeyboardInput(string title, string prompt, int maxLength)
         {
             try
             {
@@ -1547,12 +1547,12 @@ namespace CalloutResponse.Core.Menus
             _stagingCategoryItem.RightLabel = EntryPoint.Config.StagedResponseEnabled
                 ? (EntryPoint.Config.StagingReleaseMode == StagingReleaseMode.SafetyRelease ? "Safety" : "Prompt")
                 : "Off";
-            _autoGeneralCategoryItem.RightLabel = EntryPoint.Config.PursuitEscalationEnabled
+            _pursuitEscalationCategoryItem.RightLabel = EntryPoint.Config.PursuitEscalationEnabled
                 ? (EntryPoint.Config.AmbientPursuitBackupEnabled ? "On / Ambient" : "On")
                 : "Off";
             _unitsCategoryItem.RightLabel = blips;
             _integrationCategoryItem.RightLabel = reload;
-            _debugCategoryItem.RightLabel = debug;
+            _generalCategoryItem.RightLabel = debug;
         }
     }
 }

@@ -495,7 +495,7 @@ namespace CalloutResponse.Core.Menus
                 ? "Matched phrase/profile: " + matchedProfile + "."
                 : "No matched profile is available yet.";
 
-            _providerItem.RightLabel = (provider != null ? provider.DisplayName : null) ?? "None";
+            _providerItem.RightLabel = provider?.DisplayName ?? "None";
             _providerItem.Description = provider != null
                 ? "Capabilities: " + provider.Capabilities
                 : "No active provider is available.";
@@ -526,11 +526,11 @@ namespace CalloutResponse.Core.Menus
             _dismissAllItem.RightLabel = activeResponders > 0 ? activeResponders.ToString() : "Empty";
 
             // This reads Config without the null guard used a few lines above for maxResponders.
-            bool backupDecisionDebug = Bootstrap.EntryPoint.Config.DispatchDebug;
-            _snapshotItem.Enabled = backupDecisionDebug;
-            _snapshotItem.Text = backupDecisionDebug ? "Current Incident Snapshot" : "Current Incident Snapshot (Debug Off)";
-            _snapshotItem.Description = backupDecisionDebug
-                ? ((snapshot != null ? snapshot.BuildMenuSnapshot() : null) ?? "No incident snapshot.")
+            bool dispatchDebug = Bootstrap.EntryPoint.Config.DispatchDebug;
+            _snapshotItem.Enabled = dispatchDebug;
+            _snapshotItem.Text = dispatchDebug ? "Current Incident Snapshot" : "Current Incident Snapshot (Debug Off)";
+            _snapshotItem.Description = dispatchDebug
+                ? (snapshot?.BuildMenuSnapshot() ?? "No incident snapshot.")
                 : "Enable Dispatch Debug to view the incident snapshot.";
         }
     }
