@@ -252,7 +252,7 @@ namespace CalloutResponse.Core.Dispatch
             };
 
             RefreshPendingStagingPreview(snapshot, plan);
-            EntryPoint.DebugNotify("Auto backup queued until within " + _pendingDispatch.TriggerDistance.ToString() + "m of the callout.");
+            EntryPoint.DebugNotify("Auto backup queued until within " + _pendingDispatch.TriggerDistance + "m of the callout.");
         }
 
         private void TryReleasePendingDispatch(IncidentSnapshot snapshot)
@@ -297,14 +297,13 @@ namespace CalloutResponse.Core.Dispatch
 
             uint token = _pendingDispatch.Token;
             DispatchPlan plan = _pendingDispatch.Plan;
-            IncidentSnapshot pendingSnapshot = snapshot;
             // Marked started before the prompt or fiber begins, so later ticks never release the
             // same plan twice. This holds even if the roll-in prompt is later held.
             _pendingDispatch.Started = true;
 
             // In StagedRollIn mode, the plan waits for the player's Y/N instead of being
             // dispatched here.
-            if (BeginStagedRollInPrompt(token, pendingSnapshot, plan))
+            if (BeginStagedRollInPrompt(token, snapshot, plan))
             {
                 return;
             }
@@ -314,7 +313,7 @@ namespace CalloutResponse.Core.Dispatch
             ClearPendingStagingPreview();
             GameFiber.StartNew(() =>
             {
-                ExecutePlan(token, pendingSnapshot, plan, false);
+                ExecutePlan(token, snapshot, plan, false);
             }, "CalloutResponse.AutoBackup");
         }
 
@@ -519,8 +518,7 @@ namespace CalloutResponse.Core.Dispatch
                 return;
             }
 
-            LHandle pursuit = Functions.GetActivePursuit();
-            if (pursuit == null)
+            if (Functions.GetActivePursuit() == null)
             {
                 return;
             }
@@ -625,8 +623,7 @@ namespace CalloutResponse.Core.Dispatch
                 return;
             }
 
-            LHandle pursuit = Functions.GetActivePursuit();
-            if (pursuit == null)
+            if (Functions.GetActivePursuit() == null)
             {
                 return;
             }
@@ -702,7 +699,6 @@ namespace CalloutResponse.Core.Dispatch
             try
             {
                 Dictionary<ResponseUnitKind, int> announcedCounts = new Dictionary<ResponseUnitKind, int>();
-                Dictionary<ResponseUnitKind, int> stagedCounts = new Dictionary<ResponseUnitKind, int>();
                 int failedCount = 0;
 
                 for (int index = 0; index < plan.Requests.Count; index++)
@@ -818,8 +814,7 @@ namespace CalloutResponse.Core.Dispatch
 
             // While a pursuit is still running, responders and staged units are kept so the
             // pursuit can continue to use them. Only the plan and the prompts are cleared.
-            bool pursuitActive = EntryPoint.IsPursuitActive();
-            if (pursuitActive)
+            if (EntryPoint.IsPursuitActive())
             {
                 PrLog.Info("Callout ended while a pursuit is active. Pursuit tracking remains active.");
                 EntryPoint.SetCurrentPlan(null);
@@ -1363,7 +1358,7 @@ namespace CalloutResponse.Core.Dispatch
             }
 
             // Counts appear in dictionary order, not plan order.
-            return string.Join(", ", counts.Select(pair => pair.Value.ToString() + " " + GetUnitKindLabel(pair.Key)).ToArray());
+            return string.Join(", ", counts.Select(pair => pair.Value + " " + GetUnitKindLabel(pair.Key)).ToArray());
         }
 
         private void ExecuteStagedRollInPlan(
@@ -1657,7 +1652,7 @@ namespace CalloutResponse.Core.Dispatch
             }
 
             return string.Join(", ", counts.Select(pair =>
-                pair.Value.ToString() + " " + GetUnitKindLabel(pair.Key)).ToArray());
+                pair.Value + " " + GetUnitKindLabel(pair.Key)).ToArray());
         }
 
         private void RefreshPendingStagingPreview(IncidentSnapshot snapshot, DispatchPlan plan)
@@ -2052,14 +2047,14 @@ namespace CalloutResponse.Core.Dispatch
 
             // Random.Next's upper bound is exclusive, hence +1. Example: 250..450 can pick any
             // integer from 250 to 450 inclusive.
-            float minDistance = minimumRadius == maximumRadius
+            float chosenDistance = minimumRadius == maximumRadius
                 ? minimumRadius
                 : _random.Next(minimumRadius, maximumRadius + 1);
             // Street snaps are accepted within 70% to 145% of the chosen distance, and the band is
             // never tighter than 35 m with at least 25 m of width. Example: 300 m gives 210 to 435
             // m.
-            float ringMinimum = Math.Max(35.0f, minDistance * 0.70f);
-            float ringMaximum = Math.Max(ringMinimum + 25.0f, minDistance * 1.45f);
+            float ringMinimum = Math.Max(35.0f, chosenDistance * 0.70f);
+            float ringMaximum = Math.Max(ringMinimum + 25.0f, chosenDistance * 1.45f);
 
             // A random base plus 42.5° per slot spreads units. The 12 steps of 30° then cover the
             // full circle around that base.
@@ -2072,8 +2067,8 @@ namespace CalloutResponse.Core.Dispatch
                 float heading = baseHeading + (step * 30.0f);
                 double headingRadians = heading * Math.PI / 180.0;
                 Vector3 candidate = new Vector3(
-                    scenePosition.X + (minDistance * (float)Math.Cos(headingRadians)),
-                    scenePosition.Y + (minDistance * (float)Math.Sin(headingRadians)),
+                    scenePosition.X + (chosenDistance * (float)Math.Cos(headingRadians)),
+                    scenePosition.Y + (chosenDistance * (float)Math.Sin(headingRadians)),
                     scenePosition.Z);
 
                 Vector3 streetPosition;
@@ -2093,7 +2088,7 @@ namespace CalloutResponse.Core.Dispatch
                 }
 
                 // Among accepted snaps, the one closest to the chosen distance wins.
-                float error = Math.Abs(distance - minDistance);
+                float error = Math.Abs(distance - chosenDistance);
                 if (error < bestDistanceError)
                 {
                     bestDistanceError = error;
@@ -2112,8 +2107,8 @@ namespace CalloutResponse.Core.Dispatch
             {
                 double fallbackHeadingRadians = baseHeading * Math.PI / 180.0;
                 Vector3 fallback = new Vector3(
-                    scenePosition.X + (minDistance * (float)Math.Cos(fallbackHeadingRadians)),
-                    scenePosition.Y + (minDistance * (float)Math.Sin(fallbackHeadingRadians)),
+                    scenePosition.X + (chosenDistance * (float)Math.Cos(fallbackHeadingRadians)),
+                    scenePosition.Y + (chosenDistance * (float)Math.Sin(fallbackHeadingRadians)),
                     scenePosition.Z);
                 // The fallback uses the base heading with no ring check, so it may land outside
                 // the band.
@@ -2265,8 +2260,7 @@ namespace CalloutResponse.Core.Dispatch
                     {
                         GameFiber.Sleep(150);
 
-                        Vehicle[] allVehicles = World.GetAllVehicles();
-                        foreach (Vehicle vehicle in allVehicles)
+                        foreach (Vehicle vehicle in World.GetAllVehicles())
                         {
                             if (!vehicle)
                             {
@@ -2319,8 +2313,7 @@ namespace CalloutResponse.Core.Dispatch
 
             try
             {
-                Vehicle[] vehicles = World.GetAllVehicles();
-                foreach (Vehicle vehicle in vehicles)
+                foreach (Vehicle vehicle in World.GetAllVehicles())
                 {
                     if (vehicle)
                     {
@@ -2658,11 +2651,11 @@ namespace CalloutResponse.Core.Dispatch
         {
             if (snapshot != null && snapshot.MatchedPriority != PriorityTier.Unknown)
             {
-                bool sameCallout = string.Equals(snapshot.MatchedCategory, "Pursuit", StringComparison.OrdinalIgnoreCase) ||
-                                   ContainsPursuitWord(snapshot.MatchedPhrase) ||
-                                   ContainsPursuitWord(snapshot.SourceText);
+                bool isPursuitCallout = string.Equals(snapshot.MatchedCategory, "Pursuit", StringComparison.OrdinalIgnoreCase) ||
+                                        ContainsPursuitWord(snapshot.MatchedPhrase) ||
+                                        ContainsPursuitWord(snapshot.SourceText);
 
-                if (sameCallout)
+                if (isPursuitCallout)
                 {
                     return snapshot.MatchedPriority;
                 }
