@@ -16,7 +16,7 @@ namespace CalloutResponse.Core.Providers
                 return false;
             }
 
-            float lastDistance = float.MaxValue;
+            float bestDistance = float.MaxValue;
             int elapsedMs = 0;
             int walkReissueElapsedMs = 0;
             int stalledElapsedMs = 0;
@@ -46,9 +46,9 @@ namespace CalloutResponse.Core.Providers
                 float updatedDistance = officer.DistanceTo(vehicle);
                 // Progress only counts when the distance beats the best so far by more than 0.15,
                 // so jitter in place does not reset the stall timer.
-                if (updatedDistance < lastDistance - 0.15f)
+                if (updatedDistance < bestDistance - 0.15f)
                 {
-                    lastDistance = updatedDistance;
+                    bestDistance = updatedDistance;
                     stalledElapsedMs = 0;
                 }
 
@@ -81,7 +81,7 @@ namespace CalloutResponse.Core.Providers
                 return false;
             }
 
-            float lastDistance = float.MaxValue;
+            float bestDistance = float.MaxValue;
             int elapsedMs = 0;
             int walkReissueElapsedMs = 0;
             int stalledElapsedMs = 0;
@@ -107,9 +107,9 @@ namespace CalloutResponse.Core.Providers
                 }
 
                 float updatedDistance = DistanceBetween(officer.Position, targetPosition);
-                if (updatedDistance < lastDistance - 0.15f)
+                if (updatedDistance < bestDistance - 0.15f)
                 {
-                    lastDistance = updatedDistance;
+                    bestDistance = updatedDistance;
                     stalledElapsedMs = 0;
                 }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using CalloutResponse.Core;
 using Rage;
 using Rage.Native;
 

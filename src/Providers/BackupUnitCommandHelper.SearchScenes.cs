@@ -11,7 +11,7 @@ namespace CalloutResponse.Core.Providers
     {
         private static void ExecuteSuspectSearchScene(Ped officer, Ped suspect)
         {
-            if (!(officer) || !(suspect))
+            if (!officer || !suspect)
             {
                 return;
             }
@@ -21,7 +21,7 @@ namespace CalloutResponse.Core.Providers
             var handsFreeForSearch = !IsPedCuffed(suspect);
             // At most two search passes; the loop also ends as soon as either ped no longer
             // exists, so a despawned ped ends the scene early.
-            for (var approachAttempt = 0; approachAttempt < 2 && (officer) && (suspect); approachAttempt++)
+            for (var approachAttempt = 0; approachAttempt < 2 && officer && suspect; approachAttempt++)
             {
                 // Re-applied at the start of each pass because the second pass follows a fresh
                 // approach that may have moved the suspect.
@@ -52,7 +52,7 @@ namespace CalloutResponse.Core.Providers
                 var elapsed = 0;
                 // Waits up to 2200 ms in 300 ms steps, so in practice about 2400 ms, which is less
                 // than the 3500 ms scenario; the scenario is cut short by the clear below.
-                while ((officer) && (suspect) && elapsed < 2200)
+                while (officer && suspect && elapsed < 2200)
                 {
                     GameFiber.Sleep(300);
                     elapsed += 300;
@@ -66,7 +66,7 @@ namespace CalloutResponse.Core.Providers
 
                 // Either ped can vanish during the wait; stop rather than issue tasks on a missing
                 // entity.
-                if (!(officer) || !(suspect))
+                if (!officer || !suspect)
                 {
                     return;
                 }
@@ -87,7 +87,7 @@ namespace CalloutResponse.Core.Providers
                 }
             }
 
-            if (!(officer))
+            if (!officer)
             {
                 return;
             }
@@ -105,7 +105,7 @@ namespace CalloutResponse.Core.Providers
 
         private static void ExecuteVehicleSearchScene(Ped officer, Vehicle vehicle)
         {
-            if (!(officer) || !(vehicle))
+            if (!officer || !vehicle)
             {
                 return;
             }
@@ -117,13 +117,13 @@ namespace CalloutResponse.Core.Providers
             {
                 // Checked before and after each approach because the approach can take up to 4.5
                 // s, during which either entity may be removed.
-                if (!(officer) || !(vehicle))
+                if (!officer || !vehicle)
                 {
                     return;
                 }
 
                 ApproachWorldPosition(officer, point, 1.35f, 4500);
-                if (!(officer) || !(vehicle))
+                if (!officer || !vehicle)
                 {
                     return;
                 }
@@ -139,7 +139,7 @@ namespace CalloutResponse.Core.Providers
                 GameFiber.Sleep(850);
             }
 
-            if (!(officer))
+            if (!officer)
             {
                 return;
             }
@@ -154,7 +154,7 @@ namespace CalloutResponse.Core.Providers
 
             GameFiber.Sleep(1800);
 
-            if ((officer))
+            if (officer)
             {
                 try
                 {
@@ -230,7 +230,7 @@ namespace CalloutResponse.Core.Providers
 
         private static void PrepareOfficer(Ped officer)
         {
-            if (!(officer))
+            if (!officer)
             {
                 return;
             }
@@ -266,7 +266,7 @@ namespace CalloutResponse.Core.Providers
         private static Ped FindPlayerFacingTargetPed(bool requireFreeSuspect)
         {
             var player = Game.LocalPlayer?.Character;
-            if (!(player))
+            if (!player)
             {
                 return null;
             }
@@ -278,7 +278,7 @@ namespace CalloutResponse.Core.Providers
             var bestScore = float.MinValue;
             foreach (var candidate in World.GetAllPeds())
             {
-                if (!(candidate) || candidate == player || !candidate.IsAlive || LSPD_First_Response.Mod.API.Functions.IsPedACop(candidate))
+                if (!candidate || candidate == player || !candidate.IsAlive || Functions.IsPedACop(candidate))
                 {
                     continue;
                 }
@@ -319,7 +319,7 @@ namespace CalloutResponse.Core.Providers
         private static Ped FindNearestArrestee()
         {
             var player = Game.LocalPlayer?.Character;
-            if (!(player))
+            if (!player)
             {
                 return null;
             }
@@ -330,13 +330,12 @@ namespace CalloutResponse.Core.Providers
             var bestDistance = 45f;
             foreach (var candidate in World.GetAllPeds())
             {
-                if (!(candidate) || candidate == player || !candidate.IsAlive || LSPD_First_Response.Mod.API.Functions.IsPedACop(candidate))
+                if (!candidate || candidate == player || !candidate.IsAlive || Functions.IsPedACop(candidate))
                 {
                     continue;
                 }
 
-                var cuffed = IsPedCuffed(candidate);
-                if (!cuffed)
+                if (!IsPedCuffed(candidate))
                 {
                     continue;
                 }
@@ -355,7 +354,7 @@ namespace CalloutResponse.Core.Providers
         private static Ped FindPlayerFacingArrestee()
         {
             var player = Game.LocalPlayer?.Character;
-            if (!(player))
+            if (!player)
             {
                 return null;
             }
@@ -365,13 +364,12 @@ namespace CalloutResponse.Core.Providers
             var bestScore = float.MinValue;
             foreach (var candidate in World.GetAllPeds())
             {
-                if (!(candidate) || candidate == player || !candidate.IsAlive || LSPD_First_Response.Mod.API.Functions.IsPedACop(candidate))
+                if (!candidate || candidate == player || !candidate.IsAlive || Functions.IsPedACop(candidate))
                 {
                     continue;
                 }
 
-                var cuffed = IsPedCuffed(candidate);
-                if (!cuffed)
+                if (!IsPedCuffed(candidate))
                 {
                     continue;
                 }

@@ -22,14 +22,14 @@ namespace CalloutResponse.Core.Providers
                 }
 
                 NativeFunction.Natives.REQUEST_MODEL(model);
-                int attempt = 0;
-                // Poll every 100 ms while the attempt counter stays under 5000, so the wait is
+                int waitedMs = 0;
+                // Poll every 100 ms while the wait stays under 5000 ms, so the wait is
                 // capped at about 5 seconds (50 sleeps); GameFiber.Sleep yields to the game
                 // instead of blocking it.
-                while (!NativeFunction.Natives.HAS_MODEL_LOADED<bool>(model) && attempt < 5000)
+                while (!NativeFunction.Natives.HAS_MODEL_LOADED<bool>(model) && waitedMs < 5000)
                 {
                     GameFiber.Sleep(100);
-                    attempt += 100;
+                    waitedMs += 100;
                 }
 
                 // Checked again after the loop because it can end on the time cap with the model
@@ -39,19 +39,19 @@ namespace CalloutResponse.Core.Providers
                     return 0;
                 }
 
-                int obj = NativeFunction.Natives.CREATE_OBJECT<int>(model, position.X, position.Y, position.Z, true, true, false);
-                if (obj == 0)
+                int objectHandle = NativeFunction.Natives.CREATE_OBJECT<int>(model, position.X, position.Y, position.Z, true, true, false);
+                if (objectHandle == 0)
                 {
                     return 0;
                 }
 
-                NativeFunction.Natives.SET_ENTITY_HEADING(obj, heading);
-                NativeFunction.Natives.PLACE_OBJECT_ON_GROUND_PROPERLY(obj);
+                NativeFunction.Natives.SET_ENTITY_HEADING(objectHandle, heading);
+                NativeFunction.Natives.PLACE_OBJECT_ON_GROUND_PROPERLY(objectHandle);
                 // Frozen after being placed on the ground, so the strip keeps that resting
                 // position and cannot be pushed away.
-                NativeFunction.Natives.FREEZE_ENTITY_POSITION(obj, true);
+                NativeFunction.Natives.FREEZE_ENTITY_POSITION(objectHandle, true);
 
-                return obj;
+                return objectHandle;
             }
             catch
             {
@@ -87,7 +87,7 @@ namespace CalloutResponse.Core.Providers
             }
             catch
             {
-                // libera silenciosamente
+                // Fails silently.
             }
         }
     }

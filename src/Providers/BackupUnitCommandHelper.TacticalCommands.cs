@@ -473,7 +473,7 @@ namespace CalloutResponse.Core.Providers
                 {
                     // Only slots 0 to 3 exist. The lowest free index wins, so with slots 0 and 2
                     // taken the unit gets slot 1.
-                    for (var index = 0; index < 4; index++)
+                    for (var index = 0; index < MaxPerimeterAssignments; index++)
                     {
                         if (!occupiedSlots.Contains(index))
                         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml.Linq;
 using LSPD_First_Response.Mod.API;
 using Rage;
 using Rage.Native;

@@ -79,10 +79,7 @@ namespace CalloutResponse.Core.Providers
                 NativeFunction.Natives.TASK_ENTER_VEHICLE(arrestee, snapshot.Vehicle, 10000, -2, 1.0f, 1, 0);
                 NativeFunction.Natives.TASK_ENTER_VEHICLE(preparedOfficer, snapshot.Vehicle, 10000, -1, 2.0f, 1, 0);
 
-                foreach (Ped officer in snapshot.Officers.Where(delegate(Ped ped)
-                {
-                    return ped && ped != preparedOfficer;
-                }))
+                foreach (Ped officer in snapshot.Officers.Where(ped => ped && ped != preparedOfficer))
                 {
                     // Officers already in the car keep their seat and tasks.
                     if (officer.CurrentVehicle == snapshot.Vehicle) continue;
