@@ -40,8 +40,7 @@ namespace CalloutResponse.Core.Providers
 
             AddBuiltInProvider(providers, runningNativeProvider ?? new NativeLspdfrProvider(), "Native LSPDFR");
 
-            bool prPluginPresent = IsPluginLoaded("PolicingRedefined");
-            if (prPluginPresent)
+            if (IsPluginLoaded("PolicingRedefined"))
             {
                 AddBuiltInProvider(providers, new PolicingRedefinedWrapper(), "Policing Redefined");
             }
@@ -50,8 +49,7 @@ namespace CalloutResponse.Core.Providers
                 Game.LogTrivial("[CalloutResponse] Policing Redefined not detected. Skipping PR wrapper.");
             }
 
-            bool ubPluginPresent = IsPluginLoaded("UltimateBackup");
-            if (ubPluginPresent)
+            if (IsPluginLoaded("UltimateBackup"))
             {
                 AddBuiltInProvider(providers, new UltimateBackupWrapper(), "Ultimate Backup");
             }

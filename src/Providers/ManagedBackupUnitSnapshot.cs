@@ -18,12 +18,12 @@ namespace CalloutResponse.Core.Providers
         /// <summary>
         /// Holds only while the vehicle entity still exists.
         /// </summary>
-        public bool HasVehicle => (bool)Vehicle;
-        public bool HasOfficers => Officers != null && Officers.Any(ped => (bool)ped);
+        public bool HasVehicle => Vehicle;
+        public bool HasOfficers => Officers != null && Officers.Any(ped => ped);
         /// <summary>
         /// Counts only officers whose entity is still valid. A null Officers list gives 0 rather
         /// than throwing.
         /// </summary>
-        public int ActiveOfficerCount => Officers == null ? 0 : Officers.Count(ped => (bool)ped);
+        public int ActiveOfficerCount => Officers == null ? 0 : Officers.Count(ped => ped);
     }
 }

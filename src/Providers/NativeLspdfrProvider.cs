@@ -177,7 +177,7 @@ namespace CalloutResponse.Core.Providers
                     ProviderKind = ProviderKind.NativeLspdfr,
                     ProviderName = "Native LSPDFR",
                     Vehicle = Vehicle,
-                    Officers = Officers.Where(ped => (bool)ped).ToList()
+                    Officers = Officers.Where(ped => ped).ToList()
                 };
             }
         }
@@ -206,7 +206,7 @@ namespace CalloutResponse.Core.Providers
             }
 
             CleanupUnit(unit);
-            if (!unit.Officers.Any(ped => (bool)ped))
+            if (!unit.Officers.Any(ped => ped))
             {
                 statusMessage = "That Native unit is no longer active.";
                 return false;
@@ -296,20 +296,20 @@ namespace CalloutResponse.Core.Providers
 
             ManagedUnit unit = new ManagedUnit
             {
-                UnitId = "native-" + (_nextManagedId++).ToString(),
+                UnitId = "native-" + _nextManagedId++,
                 UnitKind = unitKind,
                 DisplayName = EntryPoint.GenerateManagedUnitDisplayName(unitKind),
                 Vehicle = vehicle
             };
 
-            if ((bool)vehicle.Driver)
+            if (vehicle.Driver)
             {
                 unit.Officers.Add(vehicle.Driver);
             }
 
             foreach (Ped passenger in vehicle.Passengers)
             {
-                if ((bool)passenger)
+                if (passenger)
                 {
                     unit.Officers.Add(passenger);
                 }
@@ -324,19 +324,19 @@ namespace CalloutResponse.Core.Providers
         /// </summary>
         private void CleanupInvalidUnits()
         {
-            List<string> remove = new List<string>();
+            List<string> unitIdsToRemove = new List<string>();
             foreach (KeyValuePair<string, ManagedUnit> pair in _managedUnits)
             {
                 CleanupUnit(pair.Value);
-                if (!pair.Value.Vehicle && !pair.Value.Officers.Any(ped => (bool)ped))
+                if (!pair.Value.Vehicle && !pair.Value.Officers.Any(ped => ped))
                 {
-                    remove.Add(pair.Key);
+                    unitIdsToRemove.Add(pair.Key);
                 }
             }
 
             // Removal happens after the loop because changing the dictionary while enumerating it
             // would throw.
-            foreach (string unitId in remove)
+            foreach (string unitId in unitIdsToRemove)
             {
                 RemoveManagedUnit(unitId, adjustTracker: true);
             }
@@ -405,7 +405,7 @@ namespace CalloutResponse.Core.Providers
                 unit.VehicleBlip = null;
             }
 
-            foreach (Ped ped in unit.Officers.Where(ped => (bool)ped))
+            foreach (Ped ped in unit.Officers.Where(ped => ped))
             {
                 if (showOfficerBlips)
                 {
@@ -432,7 +432,7 @@ namespace CalloutResponse.Core.Providers
 
             // Removes blips for officers no longer in the unit and, when officer blips are off,
             // all of them, so the dictionary only holds blips that are shown.
-            List<string> staleOfficerBlips = unit.OfficerBlips.Keys.Where(handle => !unit.Officers.Any(ped => (bool)ped && string.Equals(ped.Handle.ToString(), handle, StringComparison.OrdinalIgnoreCase)) || !showOfficerBlips).ToList();
+            List<string> staleOfficerBlips = unit.OfficerBlips.Keys.Where(handle => !unit.Officers.Any(ped => ped && string.Equals(ped.Handle.ToString(), handle, StringComparison.OrdinalIgnoreCase)) || !showOfficerBlips).ToList();
             foreach (string handle in staleOfficerBlips)
             {
                 if (unit.OfficerBlips.TryGetValue(handle, out Blip blip) && blip)
@@ -452,7 +452,7 @@ namespace CalloutResponse.Core.Providers
                 unit.VehicleBlip = null;
             }
 
-            foreach (Blip blip in unit.OfficerBlips.Values.Where(existing => (bool)existing))
+            foreach (Blip blip in unit.OfficerBlips.Values.Where(existing => existing))
             {
                 blip.Delete();
             }

@@ -213,13 +213,13 @@ namespace CalloutResponse.Core.Providers
         }
 
         /// <summary>
-        /// backupType is the unit name string passed as the first argument. The argument arrays
-        /// must match each internal method's parameter count, because Invoke selects the overload
-        /// by name and count alone.
+        /// backupUnitName is the unit name string passed as the first argument. The argument arrays
+        /// must match each internal method's parameter count, because InvokeDispatchMethod selects
+        /// the overload by name and count alone.
         /// </summary>
         private static bool TryDispatchViaInternalController(
             ResponseUnitKind unitKind,
-            string backupType,
+            string backupUnitName,
             Vector3 targetPosition,
             EBackupResponseCode mappedCode)
         {
@@ -236,12 +236,12 @@ namespace CalloutResponse.Core.Providers
                 {
                     case ResponseUnitKind.Patrol:
                     case ResponseUnitKind.StatePatrol:
-                        return Invoke(
+                        return InvokeDispatchMethod(
                             dispatchControllerType,
                             "DispatchPatrolToPosition",
                             new object[]
                             {
-                                backupType,
+                                backupUnitName,
                                 targetPosition,
                                 mappedCode,
                                 false,
@@ -250,12 +250,12 @@ namespace CalloutResponse.Core.Providers
                                 PatrolThreshold
                             });
                     case ResponseUnitKind.Swat:
-                        return Invoke(
+                        return InvokeDispatchMethod(
                             dispatchControllerType,
                             "DispatchSWATToPosition",
                             new object[]
                             {
-                                backupType,
+                                backupUnitName,
                                 targetPosition,
                                 mappedCode,
                                 false,
@@ -264,23 +264,23 @@ namespace CalloutResponse.Core.Providers
                                 SwatThreshold
                             });
                     case ResponseUnitKind.Ambulance:
-                        return Invoke(
+                        return InvokeDispatchMethod(
                             dispatchControllerType,
                             "DispatchEMSToPosition",
                             new object[]
                             {
-                                backupType,
+                                backupUnitName,
                                 targetPosition,
                                 mappedCode,
                                 false
                             });
                     case ResponseUnitKind.Firetruck:
-                        return Invoke(
+                        return InvokeDispatchMethod(
                             dispatchControllerType,
                             "DispatchFireTruckToPosition",
                             new object[]
                             {
-                                backupType,
+                                backupUnitName,
                                 targetPosition,
                                 mappedCode,
                                 false
@@ -288,7 +288,7 @@ namespace CalloutResponse.Core.Providers
                     // Falls back to EMS dispatch with "Ambulance" when no coroner dispatch method
                     // with three parameters exists or the call throws.
                     case ResponseUnitKind.Coroner:
-                        return Invoke(
+                        return InvokeDispatchMethod(
                                 dispatchControllerType,
                                 "DispatchCoronerToPosition",
                                 new object[]
@@ -297,7 +297,7 @@ namespace CalloutResponse.Core.Providers
                                     mappedCode,
                                     false
                                 })
-                            || Invoke(
+                            || InvokeDispatchMethod(
                                 dispatchControllerType,
                                 "DispatchEMSToPosition",
                                 new object[]
@@ -321,7 +321,7 @@ namespace CalloutResponse.Core.Providers
         /// Success only means a matching method was found and returned without throwing; its return
         /// value is ignored. Exceptions propagate to the caller's catch.
         /// </summary>
-        private static bool Invoke(Type dispatchControllerType, string methodName, object[] args)
+        private static bool InvokeDispatchMethod(Type dispatchControllerType, string methodName, object[] args)
         {
             var method = dispatchControllerType
                 .GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)
@@ -343,14 +343,12 @@ namespace CalloutResponse.Core.Providers
         /// </summary>
         public int GetProviderOwnedUnitCount()
         {
-            int count;
-            return TryGetActivePrUnitCount(out count) ? count : 0;
+            return TryGetActivePrUnitCount(out int count) ? count : 0;
         }
 
         public string GetProviderOwnedUnitSummary()
         {
-            int count;
-            if (!TryGetActivePrUnitCount(out count))
+            if (!TryGetActivePrUnitCount(out int count))
             {
                 return "PR unit status unavailable";
             }

@@ -77,8 +77,8 @@ namespace CalloutResponse.Core.Providers
         {
             try
             {
-                string lspdDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plugins", "LSPDFR");
-                IsAvailable = File.Exists(Path.Combine(lspdDir, "UltimateBackup.dll"));
+                string lspdfrPluginsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plugins", "LSPDFR");
+                IsAvailable = File.Exists(Path.Combine(lspdfrPluginsPath, "UltimateBackup.dll"));
                 DetectStopThePedTransport();
                 return IsAvailable;
             }
@@ -101,10 +101,10 @@ namespace CalloutResponse.Core.Providers
 
                 if (inPursuit && (unitKind == ResponseUnitKind.Patrol || unitKind == ResponseUnitKind.StatePatrol))
                 {
-                    bool wantsState = unitKind == ResponseUnitKind.StatePatrol;
+                    bool isStatePatrol = unitKind == ResponseUnitKind.StatePatrol;
                     // Tries the (bool, bool) overload first and then the single-bool one. If it
                     // finds neither, it fails without falling back to a code 2/3 call.
-                    if (!TryInvokeUltimateBackupMethod("callPursuitBackup", false, wantsState)
+                    if (!TryInvokeUltimateBackupMethod("callPursuitBackup", false, isStatePatrol)
                         && !TryInvokeUltimateBackupMethod("callPursuitBackup", false))
                     {
                         statusMessage = "Ultimate Backup pursuit backup request failed.";
@@ -125,12 +125,12 @@ namespace CalloutResponse.Core.Providers
                         case ResponseUnitKind.Patrol:
                         case ResponseUnitKind.StatePatrol:
                         {
-                            bool stateFlag = unitKind == ResponseUnitKind.StatePatrol;
+                            bool isStatePatrol = unitKind == ResponseUnitKind.StatePatrol;
                             // Any code other than Code3 is sent as a code 2 request.
                             if (responseCode == ManualRequestCode.Code3)
                             {
                                 // Overload drift guard: callCode3Backup(bool,bool) vs (bool).
-                                if (!TryInvokeUltimateBackupMethod("callCode3Backup", false, stateFlag)
+                                if (!TryInvokeUltimateBackupMethod("callCode3Backup", false, isStatePatrol)
                                     && !TryInvokeUltimateBackupMethod("callCode3Backup", false))
                                 {
                                     // Thrown only so DispatchToTarget turns it into a failed
@@ -140,7 +140,7 @@ namespace CalloutResponse.Core.Providers
                             }
                             else
                             {
-                                if (!TryInvokeUltimateBackupMethod("callCode2Backup", false, stateFlag)
+                                if (!TryInvokeUltimateBackupMethod("callCode2Backup", false, isStatePatrol)
                                     && !TryInvokeUltimateBackupMethod("callCode2Backup", false))
                                 {
                                     throw new MissingMethodException("Ultimate Backup callCode2Backup overload was not found.");
@@ -182,7 +182,7 @@ namespace CalloutResponse.Core.Providers
             }
             catch (Exception ex)
             {
-                Rage.Game.LogTrivial("[CalloutResponse] UB wrapper request failed: " + ex);
+                Game.LogTrivial("[CalloutResponse] UB wrapper request failed: " + ex);
                 statusMessage = "Ultimate Backup request failed.";
                 return false;
             }
@@ -257,7 +257,7 @@ namespace CalloutResponse.Core.Providers
                 // Suppressed for 180000 ms (three minutes) of game time, so the next scan does not
                 // re-add the unit while it drives off. Its handles stay hard-suppressed for as
                 // long as they exist.
-                SuppressUnitDiscovery(existing, Rage.Game.GameTime + 180000u);
+                SuppressUnitDiscovery(existing, Game.GameTime + 180000u);
                 _discoveredUnits.Remove(existing.ScanKey);
                 // The responder count only goes down when the helper reports a successful
                 // dismissal.
@@ -366,7 +366,7 @@ namespace CalloutResponse.Core.Providers
             {
                 // Every tracked unit is suppressed before the dismiss call, so a refresh that
                 // comes later cannot pick them up again as new units.
-                uint suppressUntil = Rage.Game.GameTime + 180000u;
+                uint suppressUntil = Game.GameTime + 180000u;
                 foreach (DiscoveredUnit unit in _discoveredUnits.Values.ToList())
                 {
                     SuppressUnitDiscovery(unit, suppressUntil);
@@ -381,7 +381,7 @@ namespace CalloutResponse.Core.Providers
             }
             catch (Exception ex)
             {
-                Rage.Game.LogTrivial("[CalloutResponse] UB wrapper dismiss failed: " + ex);
+                Game.LogTrivial("[CalloutResponse] UB wrapper dismiss failed: " + ex);
                 statusMessage = "Failed to dismiss Ultimate Backup units.";
                 return false;
             }
@@ -436,24 +436,24 @@ namespace CalloutResponse.Core.Providers
         private void RefreshDiscoveredUnits(bool forceRefresh)
         {
             // A forced refresh always runs and still pushes the next timed refresh back by 750 ms.
-            if (!forceRefresh && Rage.Game.GameTime < _nextRefreshGameTime)
+            if (!forceRefresh && Game.GameTime < _nextRefreshGameTime)
             {
                 return;
             }
 
-            _nextRefreshGameTime = Rage.Game.GameTime + 750u;
+            _nextRefreshGameTime = Game.GameTime + 750u;
 
             // Expired keys are collected with ToList before they are removed, because removing
             // entries while enumerating the dictionary would throw.
             foreach (string expiredKey in _suppressedScanKeysUntil
-                .Where(pair => Rage.Game.GameTime >= pair.Value)
+                .Where(pair => Game.GameTime >= pair.Value)
                 .Select(pair => pair.Key)
                 .ToList())
             {
                 _suppressedScanKeysUntil.Remove(expiredKey);
             }
 
-            List<Rage.Ped> officers = Rage.World.GetAllPeds().Where(ped =>ped).Where(IsUltimateBackupOfficer).ToList();
+            List<Ped> officers = World.GetAllPeds().Where(ped =>ped).Where(IsUltimateBackupOfficer).ToList();
             HashSet<string> activeOfficerHandles = new HashSet<string>(officers.Where(ped => ped).Select(ped => ped.Handle.ToString()), StringComparer.OrdinalIgnoreCase);
             HashSet<string> activeVehicleHandles = new HashSet<string>(officers.Where(ped => ped && ped.CurrentVehicle).Select(ped => ped.CurrentVehicle.Handle.ToString()), StringComparer.OrdinalIgnoreCase);
             // A hard-suppressed handle stays only while an Ultimate Backup officer still has it.
@@ -471,22 +471,22 @@ namespace CalloutResponse.Core.Providers
             Dictionary<string, DiscoveredUnit> existingByOfficerHandle = new Dictionary<string, DiscoveredUnit>(StringComparer.OrdinalIgnoreCase);
             foreach (DiscoveredUnit unit in existingByUnitId.Values)
             {
-                foreach (Rage.Ped officer in unit.Officers.Where(ped =>ped))
+                foreach (Ped officer in unit.Officers.Where(ped =>ped))
                 {
                     existingByOfficerHandle[officer.Handle.ToString()] = unit;
                 }
             }
 
-            Dictionary<string, List<Rage.Ped>> grouped = new Dictionary<string, List<Rage.Ped>>(StringComparer.OrdinalIgnoreCase);
-            foreach (Rage.Ped officer in officers)
+            Dictionary<string, List<Ped>> grouped = new Dictionary<string, List<Ped>>(StringComparer.OrdinalIgnoreCase);
+            foreach (Ped officer in officers)
             {
                 // Officers in a vehicle are grouped by that vehicle. Officers on foot are grouped
                 // with their previous unit if they had one, and otherwise each forms a group of
                 // one.
                 string groupKey = BuildGroupKey(officer, existingByOfficerHandle);
-                if (!grouped.TryGetValue(groupKey, out List<Rage.Ped>? bucket))
+                if (!grouped.TryGetValue(groupKey, out List<Ped>? bucket))
                 {
-                    bucket = new List<Rage.Ped>();
+                    bucket = new List<Ped>();
                     grouped[groupKey] = bucket;
                 }
 
@@ -498,16 +498,16 @@ namespace CalloutResponse.Core.Providers
 
             Dictionary<string, DiscoveredUnit> refreshed = new Dictionary<string, DiscoveredUnit>(StringComparer.OrdinalIgnoreCase);
             HashSet<string> usedUnitIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (KeyValuePair<string, List<Rage.Ped>> group in grouped)
+            foreach (KeyValuePair<string, List<Ped>> group in grouped)
             {
                 string scanKey = group.Key;
-                List<Rage.Ped> groupedOfficers = group.Value.Where(ped => ped).Distinct().ToList();
+                List<Ped> groupedOfficers = group.Value.Where(ped => ped).Distinct().ToList();
                 if (groupedOfficers.Count == 0)
                 {
                     continue;
                 }
 
-                Rage.Vehicle vehicle = groupedOfficers.Select(ped => ped.CurrentVehicle).FirstOrDefault(candidate => candidate);
+                Vehicle vehicle = groupedOfficers.Select(ped => ped.CurrentVehicle).FirstOrDefault(candidate => candidate);
                 // Suppression is checked before matching, so a dismissed unit cannot be matched
                 // again or get a new id.
                 if (IsSuppressedGroup(scanKey, groupedOfficers))
@@ -555,9 +555,9 @@ namespace CalloutResponse.Core.Providers
         /// A vehicle takes priority over an earlier unit. An officer who gets into a different car
         /// moves to that car's group.
         /// </summary>
-        private static string BuildGroupKey(Rage.Ped officer, IDictionary<string, DiscoveredUnit> existingByOfficerHandle)
+        private static string BuildGroupKey(Ped officer, IDictionary<string, DiscoveredUnit> existingByOfficerHandle)
         {
-            Rage.Vehicle vehicle = officer.CurrentVehicle;
+            Vehicle vehicle = officer.CurrentVehicle;
             if (vehicle)
             {
                 return "veh:" + vehicle.Handle;
@@ -576,8 +576,8 @@ namespace CalloutResponse.Core.Providers
 
         private static DiscoveredUnit? ResolveExistingUnit(
             string groupKey,
-            IEnumerable<Rage.Ped> officers,
-            Rage.Vehicle currentVehicle,
+            IEnumerable<Ped> officers,
+            Vehicle currentVehicle,
             IDictionary<string, DiscoveredUnit> existingByUnitId,
             ISet<string> usedUnitIds)
         {
@@ -618,23 +618,23 @@ namespace CalloutResponse.Core.Providers
                 && HaveOfficerOverlap(existing.Officers, officers));
         }
 
-        private static Rage.Vehicle RetainVehicle(DiscoveredUnit unit)
+        private static Vehicle RetainVehicle(DiscoveredUnit unit)
         {
             // Returns null when the stored vehicle no longer exists, so the unit does not keep an
             // invalid entity.
             return unit != null && unit.Vehicle ? unit.Vehicle : null;
         }
 
-        private static bool HaveOfficerOverlap(IEnumerable<Rage.Ped> left, IEnumerable<Rage.Ped> right)
+        private static bool HaveOfficerOverlap(IEnumerable<Ped> left, IEnumerable<Ped> right)
         {
-            HashSet<string> existingHandles = new HashSet<string>((left ?? Array.Empty<Rage.Ped>()).Where(ped => ped).Select(ped => ped.Handle.ToString()), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> existingHandles = new HashSet<string>((left ?? Array.Empty<Ped>()).Where(ped => ped).Select(ped => ped.Handle.ToString()), StringComparer.OrdinalIgnoreCase);
             // A unit with no valid officers never counts as overlapping.
             if (existingHandles.Count == 0)
             {
                 return false;
             }
 
-            foreach (Rage.Ped ped in right ?? Array.Empty<Rage.Ped>())
+            foreach (Ped ped in right ?? Array.Empty<Ped>())
             {
                 if (ped && existingHandles.Contains(ped.Handle.ToString()))
                 {
@@ -665,7 +665,7 @@ namespace CalloutResponse.Core.Providers
                 _hardSuppressedVehicleHandles.Add(vehicleHandle);
             }
 
-            foreach (Rage.Ped officer in unit.Officers.Where(ped => ped))
+            foreach (Ped officer in unit.Officers.Where(ped => ped))
             {
                 string officerHandle = officer.Handle.ToString();
                 SuppressTimedKey(officerHandle, suppressUntil);
@@ -684,21 +684,21 @@ namespace CalloutResponse.Core.Providers
             _suppressedScanKeysUntil[key] = suppressUntil;
         }
 
-        private bool IsSuppressedGroup(string scanKey, IEnumerable<Rage.Ped> officers)
+        private bool IsSuppressedGroup(string scanKey, IEnumerable<Ped> officers)
         {
             if (!string.IsNullOrWhiteSpace(scanKey) && _suppressedScanKeysUntil.ContainsKey(scanKey))
             {
                 return true;
             }
 
-            foreach (Rage.Ped pedRaw in officers)
+            foreach (Ped officer in officers)
             {
-                if (!pedRaw)
+                if (!officer)
                 {
                     continue;
                 }
 
-                string pedHandle = pedRaw.Handle.ToString();
+                string pedHandle = officer.Handle.ToString();
                 // Any one officer that is suppressed, or whose vehicle is suppressed, hides the
                 // whole group.
                 if (_hardSuppressedOfficerHandles.Contains(pedHandle) || _suppressedScanKeysUntil.ContainsKey(pedHandle) || _suppressedScanKeysUntil.ContainsKey("ped:" + pedHandle))
@@ -706,7 +706,7 @@ namespace CalloutResponse.Core.Providers
                     return true;
                 }
 
-                Rage.Vehicle vehicle = pedRaw.CurrentVehicle;
+                Vehicle vehicle = officer.CurrentVehicle;
                 if (vehicle)
                 {
                     string vehicleHandle = vehicle.Handle.ToString();
@@ -720,7 +720,7 @@ namespace CalloutResponse.Core.Providers
             return false;
         }
 
-        private static bool IsUltimateBackupOfficer(Rage.Ped ped)
+        private static bool IsUltimateBackupOfficer(Ped ped)
         {
             try
             {
@@ -734,7 +734,7 @@ namespace CalloutResponse.Core.Providers
             }
         }
 
-        private static ResponseUnitKind InferUnitKind(Rage.Vehicle vehicle, IEnumerable<Rage.Ped> officers)
+        private static ResponseUnitKind InferUnitKind(Vehicle vehicle, IEnumerable<Ped> officers)
         {
             if (vehicle)
             {
@@ -770,7 +770,7 @@ namespace CalloutResponse.Core.Providers
                 }
             }
 
-            foreach (Rage.Ped ped in officers)
+            foreach (Ped ped in officers)
             {
                 try
                 {
@@ -834,9 +834,9 @@ namespace CalloutResponse.Core.Providers
 
             // Restores after 10000 ms. Because of the session id check, only the fiber from the
             // latest dispatch restores; the earlier fibers do nothing.
-            Rage.GameFiber.StartNew(() =>
+            GameFiber.StartNew(() =>
             {
-                Rage.GameFiber.Sleep(10000);
+                GameFiber.Sleep(10000);
                 RestoreSceneWaypoint(sessionId);
             }, "CalloutResponse.UBWaypointRestore");
         }
@@ -1034,8 +1034,8 @@ namespace CalloutResponse.Core.Providers
             public string ScanKey = string.Empty;
             public string DisplayName = string.Empty;
             public ResponseUnitKind UnitKind;
-            public Rage.Vehicle Vehicle = null!;
-            public readonly List<Rage.Ped> Officers = new List<Rage.Ped>();
+            public Vehicle Vehicle = null!;
+            public readonly List<Ped> Officers = new List<Ped>();
 
             public ManagedBackupUnitSnapshot ToSnapshot()
             {
