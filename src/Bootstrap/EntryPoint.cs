@@ -54,11 +54,11 @@ namespace CalloutResponse.Core.Bootstrap
         private static readonly string[] PatrolCallsignWords = CallsignWords.Where(word => !string.Equals(word, "NORA", System.StringComparison.OrdinalIgnoreCase)).ToArray();
         private static readonly string[] SwatCallsignWords = new[] { "NORA" };
 
-        internal static Core.Configuration.PrConfig Config { get; private set; }
+        internal static PrConfig Config { get; private set; }
         internal static CalloutTracker CalloutTracker { get; private set; }
         internal static ResponderTracker ResponderTracker { get; private set; }
-        internal static IReadOnlyList<Core.Providers.IBackupProvider> Providers { get; private set; }
-        internal static Core.Providers.IBackupProvider ActiveProvider { get; private set; }
+        internal static IReadOnlyList<IBackupProvider> Providers { get; private set; }
+        internal static IBackupProvider ActiveProvider { get; private set; }
         internal static string AvailableProviderSummary { get; private set; } = "None";
         internal static string CurrentPlanSummary { get; private set; } = "No plan generated yet.";
 
@@ -238,7 +238,7 @@ namespace CalloutResponse.Core.Bootstrap
         /// </summary>
         internal static void ReloadConfig()
         {
-            Config = Configuration.PrConfig.Load();
+            Config = PrConfig.Load();
             _callsignRules = Audio.CallsignRuleSet.Load();
             ReloadPriorityData();
             ReloadProviders();
@@ -261,7 +261,7 @@ namespace CalloutResponse.Core.Bootstrap
             Providers = BackupProviderLoader.LoadAllProviders(Providers?.OfType<NativeLspdfrProvider>().FirstOrDefault());
             ActiveProvider = BackupProviderLoader.SelectProvider(
                 Providers,
-                Config != null ? Config.PreferredProvider : Core.Providers.ProviderKind.Auto);
+                Config != null ? Config.PreferredProvider : ProviderKind.Auto);
             AvailableProviderSummary = BackupProviderLoader.BuildAvailableSummary(Providers);
         }
 
@@ -275,7 +275,7 @@ namespace CalloutResponse.Core.Bootstrap
             return ActiveProvider.IsAvailable ? "Ready" : "Unavailable";
         }
 
-        internal static void SetCurrentPlan(Core.Providers.DispatchPlan plan)
+        internal static void SetCurrentPlan(DispatchPlan plan)
         {
             CurrentPlanSummary = plan == null
                 ? "No plan."
@@ -317,7 +317,7 @@ namespace CalloutResponse.Core.Bootstrap
                 AllowRoadblocks = match.AllowRoadblocks,
                 AllowAmbientBackup = match.AllowAmbientBackup,
                 AllowStaging = match.AllowStaging,
-                ActiveProvider = ActiveProvider != null ? ActiveProvider.Kind : Core.Providers.ProviderKind.Auto,
+                ActiveProvider = ActiveProvider != null ? ActiveProvider.Kind : ProviderKind.Auto,
                 ActiveProviderName = ActiveProvider != null ? ActiveProvider.DisplayName : "None",
                 ResponderSummary = ResponderTracker != null ? ResponderTracker.BuildSummary() : "None"
             };
@@ -329,7 +329,7 @@ namespace CalloutResponse.Core.Bootstrap
         /// providers always fall back to the player. Returns false with a zero vector when nothing
         /// resolves.
         /// </summary>
-        internal static bool TryResolveDispatchTarget(Core.Providers.IBackupProvider provider, out Vector3 targetPosition)
+        internal static bool TryResolveDispatchTarget(IBackupProvider provider, out Vector3 targetPosition)
         {
             targetPosition = Vector3.Zero;
 
@@ -447,11 +447,11 @@ namespace CalloutResponse.Core.Bootstrap
             }
 
             var dismissedProviders = new List<string>();
-            foreach (var provider in Providers.Where(x =>
-                x != null &&
-                x.IsAvailable &&
-                x.Capabilities != null &&
-                x.Capabilities.SupportsDismissAll))
+            foreach (var provider in Providers.Where(candidate =>
+                candidate != null &&
+                candidate.IsAvailable &&
+                candidate.Capabilities != null &&
+                candidate.Capabilities.SupportsDismissAll))
             {
                 try
                 {
@@ -660,13 +660,13 @@ namespace CalloutResponse.Core.Bootstrap
         {
             lock (_callsignSync)
             {
-                int numberOne = _callsignRandom.Next(1, 10);
+                int beatNumber = _callsignRandom.Next(1, 10);
                 string word = _callsignRules != null
                     ? _callsignRules.GetWordPoolValue(unitKind, _callsignRandom)
                     : CallsignWords[_callsignRandom.Next(0, CallsignWords.Length)];
-                int numberTwo = _callsignRandom.Next(10, 25);
+                int unitNumber = _callsignRandom.Next(10, 25);
 
-                return string.Format("{0}-{1}-{2}", numberOne, word, numberTwo);
+                return string.Format("{0}-{1}-{2}", beatNumber, word, unitNumber);
             }
         }
 

@@ -64,8 +64,7 @@ namespace CalloutResponse.Core.Callouts
 
         public void ForceRefresh()
         {
-            bool calloutRunning = Functions.IsCalloutRunning();
-            if (!calloutRunning)
+            if (!Functions.IsCalloutRunning())
             {
                 // Nothing is being tracked, so clearing here only resets fields that are already
                 // empty. The grace period is skipped.
@@ -305,7 +304,7 @@ namespace CalloutResponse.Core.Callouts
             try
             {
                 Assembly calloutInterfaceAssembly = AppDomain.CurrentDomain.GetAssemblies()
-                    .FirstOrDefault(x => x.GetName().Name.Equals("CalloutInterface", StringComparison.OrdinalIgnoreCase));
+                    .FirstOrDefault(assembly => assembly.GetName().Name.Equals("CalloutInterface", StringComparison.OrdinalIgnoreCase));
                 if (calloutInterfaceAssembly == null)
                 {
                     return false;
@@ -353,8 +352,7 @@ namespace CalloutResponse.Core.Callouts
                     return false;
                 }
 
-                object items = ReadMemberValue(incidentViewControllerModel, "Items");
-                IEnumerable incidentItems = items as IEnumerable;
+                IEnumerable incidentItems = ReadMemberValue(incidentViewControllerModel, "Items") as IEnumerable;
                 if (incidentItems == null)
                 {
                     return false;
@@ -413,10 +411,7 @@ namespace CalloutResponse.Core.Callouts
 
                 // Concat is lazy, and both lists are complete before it is enumerated. If no
                 // incident yields a usable position, the method falls through and returns false.
-                IEnumerable<object> prioritizedIncidents = exactMatches
-                    .Concat(fallbackMatches);
-
-                foreach (object incident in prioritizedIncidents)
+                foreach (object incident in exactMatches.Concat(fallbackMatches))
                 {
                     object calloutInstance = ReadMemberValue(incident, "Callout");
                     if (calloutInstance == null)

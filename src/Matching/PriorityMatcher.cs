@@ -208,8 +208,7 @@ namespace CalloutResponse.Core.Matching
 
         private static string[] Tokenize(string value)
         {
-            string normalized = Normalize(value);
-            return normalized.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            return Normalize(value).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         /// <summary>

@@ -32,8 +32,7 @@ namespace CalloutResponse.Core.Matching
                 path = PrPaths.ResponseProfilesXmlPath;
             }
 
-            var document = XDocument.Load(path);
-            var root = document.Root;
+            var root = XDocument.Load(path).Root;
             if (root == null)
             {
                 return new List<ResponseProfileMatchSpec>();
@@ -75,8 +74,7 @@ namespace CalloutResponse.Core.Matching
                 path = PrPaths.ResponseProfilesXmlPath;
             }
 
-            var document = XDocument.Load(path);
-            var root = document.Root;
+            var root = XDocument.Load(path).Root;
             if (root == null)
             {
                 return result;
@@ -160,8 +158,7 @@ namespace CalloutResponse.Core.Matching
         private static List<ResponseProfileMatchSpec> LoadResponseProfileMatches(XElement root)
         {
             var result = new List<ResponseProfileMatchSpec>();
-            var profiles = root.Elements("ResponseProfile");
-            foreach (var profile in profiles)
+            foreach (var profile in root.Elements("ResponseProfile"))
             {
                 var tier = ParseTier((string)profile.Attribute("id"));
                 if (tier == PriorityTier.Unknown)
@@ -171,8 +168,7 @@ namespace CalloutResponse.Core.Matching
 
                 // Descendants, not Elements, so Match nodes nested under TitleMatches or any other
                 // wrapper are found.
-                var matches = profile.Descendants("Match");
-                foreach (var match in matches)
+                foreach (var match in profile.Descendants("Match"))
                 {
                     string text = ReadMatchText(match);
                     if (string.IsNullOrWhiteSpace(text))
@@ -207,8 +203,7 @@ namespace CalloutResponse.Core.Matching
 
         private static void LoadResponseProfiles(XElement root, IDictionary<PriorityTier, List<string>> result)
         {
-            var profiles = root.Elements("ResponseProfile");
-            foreach (var profile in profiles)
+            foreach (var profile in root.Elements("ResponseProfile"))
             {
                 var tier = ParseTier((string)profile.Attribute("id"));
                 if (tier == PriorityTier.Unknown)
@@ -230,8 +225,7 @@ namespace CalloutResponse.Core.Matching
 
         private static void LoadLegacyPriorityPhrases(XElement root, IDictionary<PriorityTier, List<string>> result)
         {
-            var priorities = root.Elements("Priority");
-            foreach (var priority in priorities)
+            foreach (var priority in root.Elements("Priority"))
             {
                 // Tier values that don't parse land under Unknown instead of being skipped as in
                 // the new format. A repeated tier replaces the earlier one's phrases.

@@ -11,7 +11,7 @@ namespace CalloutResponse.Core.Responders
     /// <summary>
     /// Gives nearby emergency vehicles more life.
     /// Two independent options are implemented here:
-    /// 1. BackupMimicLighting mirrors the player's siren state on nearby emergency vehicles driven by a living ped.
+    /// 1. BackupMimicLightsEnabled mirrors the player's siren state on nearby emergency vehicles driven by a living ped.
     /// 2. AISirenCycleEnabled periodically mutes responder siren audio so the backup does not sound like one endless siren.
     /// </summary>
     internal sealed class GlobalResponderBehaviorController : IDisposable
@@ -49,7 +49,7 @@ namespace CalloutResponse.Core.Responders
             bool playerVehicleIsEmergency = IsEmergencyVehicle(playerVehicle);
             bool playerSirenOn = playerVehicleIsEmergency && IsSirenOn(playerVehicle);
             // Clamps the configured radius to 75..1000, so 50 becomes 75 and 5000 becomes 1000.
-            float scanRadius = Math.Max(75f, Math.Min(1000f, (float)config.GlobalResponderBehaviorScanRadius));
+            float scanRadius = Math.Max(75f, Math.Min(1000f, config.GlobalResponderBehaviorScanRadius));
             var seenHandles = new HashSet<PoolHandle>();
 
             var vehicles = World.GetAllVehicles();
@@ -151,8 +151,7 @@ namespace CalloutResponse.Core.Responders
             if (_sirenStates.Count == 0) return;
             try
             {
-                var vehicles = World.GetAllVehicles();
-                foreach (var vehicle in vehicles)
+                foreach (var vehicle in World.GetAllVehicles())
                 {
                     if (vehicle && _sirenStates.ContainsKey(vehicle.Handle))
                     {
